@@ -7,7 +7,9 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
+using System.Threading;
 using PrineTo.Services;
+using PrineTo.UI;
 using PrineTo.ViewModels;
 
 namespace PrineTo
@@ -34,10 +36,21 @@ namespace PrineTo
         private DispatcherTimer? _sessionTimer;
         private bool _closeAsking;
         private bool _windowClosed;
+        private readonly CancellationTokenSource _updaterCts = new CancellationTokenSource();
+
+        /// <summary>Живое главное окно; null, пока его нет или после закрытия.</summary>
+        public static MainWindow Current { get; private set; }
+
+        /// <summary>Облегчённый режим включился сам: окно рисуется без видеокарты или через удалённый рабочий стол.</summary>
+        public static bool AutoLightMode => (RenderCapability.Tier >> 16) == 0 || SystemParameters.IsRemoteSession;
+
+        /// <summary>То же, что <see cref="MainViewModel.DesignPreview"/>.</summary>
+        public static bool IsDesignPreview => MainViewModel.DesignPreview;
 
         public MainWindow()
         {
             InitializeComponent();
+            Current = this;
 
             _vm = new MainViewModel();
             DataContext = _vm;
@@ -48,6 +61,19 @@ namespace PrineTo
             _vm.TrayNotify += (title, text) => _tray?.Notify(title, text);
             Core.Loc.Changed += () => _tray?.Relabel();
             _vm.GameLaunched += OnGameLaunched;
+            // The theme follows the selected project and the remote changes of its visual.
+            _vm.ProjectChanged += (_, __) => TerraTheme.Apply(ProjectVisuals.For(_vm.SelectedProjectId), true);
+            ProjectVisuals.Changed += ApplyVisual;
+            Activated += (_, __) => _vm.TriggerCatalogProbeIfStale();
+            StateChanged += (_, __) => Ambient.Paused = WindowState == WindowState.Minimized || !IsVisible;
+            IsVisibleChanged += (_, __) => Ambient.Paused = WindowState == WindowState.Minimized || !IsVisible;
+            // A launcher update staged from here leaves without a tray icon or a running download.
+            UpdateRecovery.BeforeExit = () => Dispatcher.Invoke(() =>
+            {
+                _tray?.Dispose();
+                _tray = null;
+                if (_vm.IsDownloading) _vm.StopDownloadForExitAsync().Wait(2500);
+            });
 
             // Runs before the window is first shown, so a shrunk window never appears oversized;
             // _fitted keeps it to one pass.
@@ -58,8 +84,12 @@ namespace PrineTo
                 InitTray();
                 // The overlay stays up until initialization finishes, and the post-init check runs
                 // only after the overlay starts fading.
+                // This build started properly, so an update trial is confirmed.
+                UpdateRecovery.Ready();
                 await _vm.InitializeAsync();
+                ApplyLightMode();
                 HideLoadingOverlay();
+                _ = LauncherUpdater.MonitorAsync(() => Dispatcher.Invoke(() => _vm.CanApplyLauncherUpdate()), _updaterCts.Token);
                 await _vm.PostInitCheckAsync();
             };
             Closing += Window_Closing;
@@ -69,6 +99,9 @@ namespace PrineTo
             Closed += (_, __) =>
             {
                 _windowClosed = true;
+                if (Current == this) Current = null;
+                _updaterCts.Cancel();
+                ProjectVisuals.Changed -= ApplyVisual;
                 try { Application.Current.SessionEnding -= OnSessionEnding; } catch { }
                 _slideTimer?.Stop();
                 _tray?.Dispose();
@@ -305,11 +338,22 @@ namespace PrineTo
         private void OpenSettings()
         {
             var dlg = new SettingsWindow(_vm) { Owner = this };
+            // A launcher update waits while the dialog is open.
+            _vm.IsSettingsDialogOpen = true;
+            bool? saved;
+            try { saved = dlg.ShowDialog(); }
+            finally { _vm.IsSettingsDialogOpen = false; }
+            ApplyLightMode();
             // Repair runs only if the dialog returned true, repair was requested and the command
             // is currently allowed.
-            if (dlg.ShowDialog() == true && dlg.RepairRequested && _vm.RepairCommand.CanExecute(null))
+            if (saved == true && dlg.RepairRequested && _vm.RepairCommand.CanExecute(null))
                 _vm.RepairCommand.Execute(null);
         }
+
+        private void ApplyVisual() => TerraTheme.Apply(ProjectVisuals.For(_vm.SelectedProjectId), false);
+
+        /// <summary>Облегчённый режим (настройка или сам, см. <see cref="AutoLightMode"/>) гасит декоративные циклы.</summary>
+        private void ApplyLightMode() => Ambient.Enabled = !(_vm.Settings.LightMode || AutoLightMode);
 
         private void CommunityBtn_Click(object sender, RoutedEventArgs e)
         {

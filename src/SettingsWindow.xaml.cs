@@ -29,7 +29,7 @@ namespace PrineTo
             ClearCacheCheck.IsChecked = s.ClearCache;
 
             LightModeCheck.IsChecked = s.LightMode;
-            if (TerraWindow.AutoLightMode)
+            if (MainWindow.AutoLightMode)
                 LightModeHint.Text = Core.Loc.T("Сейчас включён сам: компьютер рисует окно без видеокарты или это удалённый рабочий стол.");
             CloseToTrayCheck.IsChecked = s.CloseToTray;
 

@@ -9,7 +9,7 @@ namespace PrineTo.Services
 {
     internal static class ArenaGameRoute
     {
-        internal const string Direct = "203.0.113.10";
+        internal const string Direct = "203.0.113.30";
         internal const string Relay = "203.0.113.20";
         private static readonly TimeSpan ProbeTimeout = TimeSpan.FromMilliseconds(5000);
         private const int AuthPort = 3724;

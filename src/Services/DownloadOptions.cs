@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using PrineTo.Resources;
 
 namespace PrineTo.Services
 {

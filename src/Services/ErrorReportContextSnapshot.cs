@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using PrineTo.Windows;
 
 namespace PrineTo.Services
 {

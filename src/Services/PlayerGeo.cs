@@ -57,6 +57,9 @@ namespace PrineTo.Services
             "https://ipinfo.io/country",
         };
 
+        /// <summary>Tests only: the country services to ask instead of <see cref="CountryServices"/>.</summary>
+        internal static string[] CountryServicesOverride { get; set; }
+
         /// <summary>
         /// Страна игрока → язык интерфейса: только ru или en.
         /// Приоритет: русская Windows → известная страна (СНГ → ru, остальные → en)
@@ -121,7 +124,7 @@ namespace PrineTo.Services
         private static async Task<KeyValuePair<string, string>> AskCountryAsync(HttpClient http, int timeoutMs, CancellationToken ct)
         {
             // Сервисы по одному — расходовать лимиты параллельно смысла нет.
-            foreach (var url in CountryServices)
+            foreach (var url in CountryServicesOverride ?? CountryServices)
             {
                 // External cancellation stops before the next service and yields the empty pair.
                 if (ct.IsCancellationRequested) break;

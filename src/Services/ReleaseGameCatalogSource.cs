@@ -43,7 +43,7 @@ namespace PrineTo.Services
             try
             {
                 var descriptor = await ReleaseTrust.ResolvePolicyAsync(_project.Id, "win-x64", ct,
-                    allowBootstrap: true, forceRefresh: false).ConfigureAwait(false);
+                    allowCached: true, background: false).ConfigureAwait(false);
                 Version minimum = LauncherRelease.ParseVersion((string)descriptor["minimumLauncher"]);
                 // Here, unlike the signed-manifest path, a refused policy returns a failure
                 // instead of throwing. A stale launcher and a halted release give the same

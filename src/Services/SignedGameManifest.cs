@@ -52,7 +52,7 @@ namespace PrineTo.Services
                 if (!original.IsSuccess) return original;
 
                 var descriptor = await ReleaseTrust.ResolvePolicyAsync(project.Id, "win-x64",
-                    ct, allowBootstrap: true, forceRefresh: false).ConfigureAwait(false);
+                    ct, allowCached: true, background: false).ConfigureAwait(false);
                 // The launcher-version check runs before the halted check, so a launcher that is
                 // too old hits this test first.
                 Version minimum = LauncherRelease.ParseVersion((string)descriptor["minimumLauncher"]);

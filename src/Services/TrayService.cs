@@ -59,6 +59,9 @@ namespace PrineTo.Services
             menu.Items.Add(_open);
             menu.Items.Add(_play);
             menu.Items.Add(new ToolStripSeparator());
+            menu.Items.Add(_onlineItem);
+            menu.Items.Add(_bossItem);
+            menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add(_exit);
             _icon.ContextMenuStrip = menu;
             // Only a left click opens the launcher. A right click shows the attached context menu.

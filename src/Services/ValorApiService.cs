@@ -80,7 +80,7 @@ namespace PrineTo.Services
                     return _proxyClient;
                 DropProxyClientLocked();
                 _proxyClient = DownloadProxy.CreateProxyClient(d.Address,
-                    out _proxyLease, socks5h: true);
+                    out _proxyLease, allowRedirect: true);
                 _proxyClient.DefaultRequestHeaders.TryAddWithoutValidation("Accept", "application/json");
                 _proxyKey = key;
                 return _proxyClient;

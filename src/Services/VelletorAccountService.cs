@@ -186,7 +186,7 @@ namespace PrineTo.Services
         {
             // Only the manifest or paths under /files/ on this fixed host and default port are
             // accepted, with no query or fragment.
-            if (!logicalUrl.IsAbsoluteUri || logicalUrl.Scheme != Uri.UriSchemeHttp || logicalUrl.Host != "203.0.113.9" || !logicalUrl.IsDefaultPort || logicalUrl.UserInfo.Length != 0 || logicalUrl.Query.Length != 0 || logicalUrl.Fragment.Length != 0 || (logicalUrl.AbsolutePath != "/manifest.txt" && !logicalUrl.AbsolutePath.StartsWith("/files/", StringComparison.Ordinal))) throw new VelletorLoginException("Недопустимый адрес файлов Arena Copium.");
+            if (!logicalUrl.IsAbsoluteUri || logicalUrl.Scheme != Uri.UriSchemeHttp || logicalUrl.Host != "203.0.113.30" || !logicalUrl.IsDefaultPort || logicalUrl.UserInfo.Length != 0 || logicalUrl.Query.Length != 0 || logicalUrl.Fragment.Length != 0 || (logicalUrl.AbsolutePath != "/manifest.txt" && !logicalUrl.AbsolutePath.StartsWith("/files/", StringComparison.Ordinal))) throw new VelletorLoginException("Недопустимый адрес файлов Arena Copium.");
             await _arenaDeliveryGate.WaitAsync(ct).ConfigureAwait(false);
             try
             {

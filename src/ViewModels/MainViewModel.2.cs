@@ -463,6 +463,34 @@ namespace PrineTo.ViewModels
                 : lang);
         }
 
+        /// <summary>
+        /// Страна и автоязык обновляются раз в <see cref="PlayerGeo.RefreshSeconds"/>: страна нужна
+        /// прокси загрузки, автоязык — настройке «auto».
+        /// </summary>
+        private async Task DetectGeoAsync()
+        {
+            long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            bool countryStale = now - _settings.CountryAt >= PlayerGeo.RefreshSeconds;
+            bool languageStale = now - _settings.AutoLanguageAt >= PlayerGeo.RefreshSeconds;
+            if (!countryStale && !languageStale) return;
+            var geo = await PlayerGeo.DetectAsync(false, true, 3000, _lifetimeCts.Token);
+            if (_exiting || !geo.Any) return;
+            if (geo.Country.Length > 0)
+            {
+                _settings.Country = geo.Country;
+                _settings.CountryAt = now;
+                DownloadProxy.SetPlayer(_settings.DownloadProxyMode, _settings.Country);
+            }
+            if (languageStale)
+            {
+                _settings.AutoLanguage = PlayerGeo.LanguageFor(geo.Country, geo.ServerCis, Loc.FromWindows());
+                _settings.AutoLanguageAt = now;
+                if (_settings.Language == "auto") Loc.Set(_settings.AutoLanguage);
+            }
+            FileLogger.Info("Страна игрока: " + (geo.Country.Length > 0 ? geo.Country + " (" + geo.CountrySource + ")" : "не определена"));
+            SaveSettings();
+        }
+
         public async Task InitializeAsync()
         {
             if (_preview)
@@ -492,8 +520,13 @@ namespace PrineTo.ViewModels
 
             IsLoading = true;
             _settings = _configService.LoadSettings();
+            // Applied before _settingsLoaded is set, so SetLanguage does not save the file again.
+            SetLanguage(_settings.Language);
+            DownloadProxy.SetPlayer(_settings.DownloadProxyMode, _settings.Country);
             _settingsLoaded = true;
             OnPropertyChanged(nameof(Settings));
+            _ = DetectGeoAsync();
+            _ = RestoreAccountAsync();
 
             // ConsumeFirstLaunch is called first and always, so the first-launch flag is used up.
             // On first launch, or when no settings file existed, the home screen opens.

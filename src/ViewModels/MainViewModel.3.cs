@@ -260,7 +260,7 @@ namespace PrineTo.ViewModels
                 return false;
             }
             FileLogger.Info("Найдена незавершённая загрузка — продолжаем");
-            _ = OnUpdateAsync(autoStart: true);
+            _ = OnUpdateAsync(resume: true);
             return true;
         }
 
@@ -284,7 +284,7 @@ namespace PrineTo.ViewModels
             // With no folder chosen, the update flow runs without starting.
             if (string.IsNullOrEmpty(_gameDirectory))
             {
-                await OnUpdateAsync(autoStart: false);
+                await OnUpdateAsync(resume: false);
                 return;
             }
             // Only one check or download runs at a time; a second request is ignored.
@@ -347,7 +347,7 @@ namespace PrineTo.ViewModels
                     _ = CheckFilesAndDecideAsync();
                     return;
                 }
-                if (fetch.Status != ManifestFetchStatus.Succeeded || fetch.Manifest == null)
+                if (fetch.Status != ManifestFetchStatus.Ok || fetch.Manifest == null)
                 {
                     FileLogger.Error("Манифест недоступен (установка) — " + fetch.ErrorMessage);
                     ShowCheckFailedState(FetchFailReason(fetch.Status), clientInstalled: false);
@@ -375,7 +375,7 @@ namespace PrineTo.ViewModels
                 if (checkGen != _switchGen) return; // проект переключён — устаревшая проверка; новая уже идёт
                 if (ct.IsCancellationRequested || fetch.Status == ManifestFetchStatus.Cancelled)
                     return;
-                if (fetch.Status != ManifestFetchStatus.Succeeded || fetch.Manifest == null)
+                if (fetch.Status != ManifestFetchStatus.Ok || fetch.Manifest == null)
                 {
                     FileLogger.Error("Манифест недоступен — " + fetch.ErrorMessage);
                     // A failed fetch drops the cached result so the next visit checks again.
@@ -687,7 +687,7 @@ namespace PrineTo.ViewModels
             _launching = true;
             try
             {
-                CheckPrevious64Launch(log: false);
+                CheckPrevious64Launch(atStartup: false);
                 if (await Ensure64FilesAsync())
                 {
                     var outcome = await LaunchGameAsync();

@@ -55,7 +55,7 @@ namespace PrineTo.ViewModels
                 // Exiting may start during the await. Stopping here keeps the manifest from being
                 // stored and the UI from being touched.
                 if (_exiting) return false;
-                if (fetch.Status == ManifestFetchStatus.Success && fetch.Manifest != null)
+                if (fetch.Status == ManifestFetchStatus.Ok && fetch.Manifest != null)
                 {
                     manifest = fetch.Manifest;
                     _lastManifest = manifest;
@@ -234,7 +234,7 @@ namespace PrineTo.ViewModels
                     {
                         Description = _selectedProject.Id == "elvezo"
                             ? Loc.T("Выберите папку с Elvezo Online: пустую для новой установки или ту, где уже стоит клиент Brightvale")
-                            : Loc.F("Выберите папку с сервером {0}: пустую для новой установки или папку его клиента", _selectedProject.Caption),
+                            : Loc.F("Выберите папку с сервером {0}: пустую для новой установки или папку его клиента", _selectedProject.Name),
                         UseDescriptionForTitle = true,
                         SelectedPath = _gameDirectory,
                     };

@@ -21,7 +21,6 @@ using System.Diagnostics;
 using PrineTo.Core;
 using PrineTo.Models;
 using PrineTo.Services;
-using PrineTo.Windows;
 
 
 namespace PrineTo.ViewModels

@@ -79,7 +79,7 @@ namespace PrineTo.ViewModels
                 // If the verified state for this project was restored, no file check is needed.
                 // Otherwise the full check runs.
                 if (TryRestoreVerifiedProjectState(target)) return;
-                await CheckFilesAndDecideAsync(silent: false, fromStart: true);
+                await CheckFilesAndDecideAsync(force: false, startup: true);
             }
         }
 
@@ -224,7 +224,7 @@ namespace PrineTo.ViewModels
             await LoadConfigurationAsync(gen, pt);
             if (gen != _switchGen) return;
             FileLogger.Info(when + ": " + OsInfo.LogLine + "; клиент " + _selectedProject?.Exe64);
-            CheckPrevious64Launch(toLog: true);
+            CheckPrevious64Launch(atStartup: true);
 
             if (SiteActive)
             {
@@ -463,7 +463,7 @@ namespace PrineTo.ViewModels
             FileLogger.Info(projectId + ": в фоне обнаружено обновление клиента (" +
                 ClientUpdateChecker.ShortHash(local) + " → " + ClientUpdateChecker.ShortHash(remoteSha) +
                 ") — проверяем файлы");
-            await CheckFilesAndDecideAsync(silent: false, fromStart: false);
+            await CheckFilesAndDecideAsync(force: false, startup: false);
 
             // The tray notice is shown only if the check left pending updates. It is shown once
             // per project and remote hash, because HashSet.Add returns false for a pair already
@@ -754,12 +754,12 @@ namespace PrineTo.ViewModels
                 && Directory.Exists(dir))
             {
                 // Та же папка, что уже выбрана: просто перепроверяем файлы
-                _ = CheckFilesAndDecideAsync(silent: false);
+                _ = CheckFilesAndDecideAsync(force: false);
                 return;
             }
 
             if (!UseGameFolder(dir)) return;
-            _ = CheckFilesAndDecideAsync(silent: false);
+            _ = CheckFilesAndDecideAsync(force: false);
         }
 
         void OpenGameFolder()

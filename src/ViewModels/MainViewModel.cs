@@ -12,10 +12,8 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using PrineTo.Core;
-using PrineTo.Edition;
 using PrineTo.Models;
 using PrineTo.Services;
-using PrineTo.Views;
 
 namespace PrineTo.ViewModels
 {
@@ -75,7 +73,7 @@ namespace PrineTo.ViewModels
         private bool _retryCheckOnUpdate;
         private InstallEstimate _installEstimate;
         private bool _launching;
-        private DownloadProgressEventArgs _lastProgress;
+        private PrineTo.Services.DownloadProgressEventArgs _lastProgress;
         private bool _remoteAttached;
         private DispatcherTimer _remoteTimer;
         private DispatcherTimer _serverStatusTimer;
@@ -383,7 +381,7 @@ namespace PrineTo.ViewModels
                 ErrorReporter.Report(
                     "auth_failed",
                     "Сбой входа Velletor: " + ex.GetType().Name,
-                    _selectedProject?.Id, ex: ex);
+                    _selectedProject?.Id, exception: ex);
                 if (!_exiting) MessageText = Loc.En
                     ? "Velletor sign in is unavailable. Try again."
                     : "Вход через Velletor недоступен. Повторите попытку.";
@@ -462,7 +460,7 @@ namespace PrineTo.ViewModels
                 ErrorReporter.Report(
                     "auth_failed",
                     "Сбой подготовки аккаунта (" + project + "): " + ex.GetType().Name,
-                    project, ex: ex);
+                    project, exception: ex);
                 if (!_exiting) MessageText = Loc.En
                     ? "Cannot prepare the game account. Try again."
                     : "Не удалось подготовить игровой аккаунт. Повторите попытку.";
@@ -602,7 +600,7 @@ namespace PrineTo.ViewModels
 
         // ---------- Трей ----------
         public event Action<string, string> TrayNotify;
-        /// <summary>Клиент запущен; параметр — id проекта.</summary>
+        /// <summary>Клиент запущен; параметр — настройка AfterLaunch: «tray», «close» или «none».</summary>
         public event Action<string> GameLaunched;
 
         /// <summary>Запрос открыть настройки.</summary>

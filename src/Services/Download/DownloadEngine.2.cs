@@ -12,8 +12,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using PrineTo.Core;
-using PrineTo.GameClient;
-using PrineTo.IO;
 using PrineTo.Models;
 
 namespace PrineTo.Services.Download
@@ -116,7 +114,7 @@ namespace PrineTo.Services.Download
         long _lastNetValue = -1;
         readonly Queue<KeyValuePair<long, long>> _speedSamples = new Queue<KeyValuePair<long, long>>();
         readonly ConcurrentQueue<KeyValuePair<bool, string>> _logs = new ConcurrentQueue<KeyValuePair<bool, string>>();
-        readonly string _sentinel64 = GameClient.GameClient.Profile.Exe64;
+        readonly string _sentinel64 = GameClient.Profile.Exe64;
 
         public DownloadEngine(DownloadOptions options, string baseUrl, string gameDir, string label,
                               List<JobFileSpec> specs,
@@ -415,7 +413,7 @@ namespace PrineTo.Services.Download
                 try
                 {
                     full = Path.GetFullPath(Path.Combine(_gameDir, spec.Rel));
-                    safe = GameClient.GameClient.IsSafeRelativePath(spec.Rel) && GameClient.GameClient.IsInsideDirectory(_gameDir, full);
+                    safe = GameClient.IsSafeRelativePath(spec.Rel) && GameClient.IsInsideDirectory(_gameDir, full);
                 }
                 catch { full = ""; safe = false; }
                 // An unsafe path stays in _files as Failed, so it is reported in the result but

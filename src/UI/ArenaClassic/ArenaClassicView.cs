@@ -195,7 +195,7 @@ namespace PrineTo.UI.ArenaClassic
             if (!IsLoaded || !IsVisible || !IsArena) return;
             // The scene is built only on the first visible arena display, from the saved theme
             // code. The intro is off in design preview and quiet mode.
-            if (scene == null) { SetView(vm.Settings.ArenaClassicTheme, !TerraWindow.IsDesignPreview && !quiet); PlayEffect("intro.wav"); }
+            if (scene == null) { SetView(vm.Settings.ArenaClassicTheme, !MainWindow.IsDesignPreview && !quiet); PlayEffect("intro.wav"); }
             RefreshScene();
             // Quiet mode runs no render loop. It draws one static frame past the intro, and
             // Math.Max keeps scene time from going back.
@@ -203,7 +203,7 @@ namespace PrineTo.UI.ArenaClassic
             // Starting one interval back makes the first Rendering callback draw immediately.
             lastFrame = clock.Elapsed.TotalSeconds - FrameInterval;
             CompositionTarget.Rendering += RenderFrame;
-            if (!TerraWindow.IsDesignPreview) UpdateMusic(SoundEnabled);
+            if (!MainWindow.IsDesignPreview) UpdateMusic(SoundEnabled);
         }
         void StopRendering()
         {
@@ -271,7 +271,7 @@ namespace PrineTo.UI.ArenaClassic
         internal void ToggleSound() { if (!IsArena) return; vm.SetArenaClassicAppearance(scene?.Code ?? "A", !SoundEnabled); if (!SoundEnabled) effect?.Stop(); scene?.SetSoundIcon(); UpdateMusic(SoundEnabled); }
         void PlayEffect(string asset)
         {
-            if (!SoundEnabled || quiet || TerraWindow.IsDesignPreview) return;
+            if (!SoundEnabled || quiet || MainWindow.IsDesignPreview) return;
             // Only one effect plays at a time; the previous player is disposed before the new one
             // starts.
             try { effect?.Dispose(); effect = new System.Media.SoundPlayer(K.Res(asset)); effect.Play(); }
@@ -280,7 +280,7 @@ namespace PrineTo.UI.ArenaClassic
         void UpdateMusic(bool play)
         {
             // Pausing rather than closing keeps the track position for the next resume.
-            if (!play || quiet || TerraWindow.IsDesignPreview) { music?.Pause(); return; }
+            if (!play || quiet || MainWindow.IsDesignPreview) { music?.Pause(); return; }
             // After one failure, music is not tried again for the life of this view.
             if (musicFailed) return;
             try

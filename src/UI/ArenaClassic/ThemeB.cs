@@ -104,7 +104,7 @@ namespace PrineTo.UI.ArenaClassic
             // Вертикальная вкладка у правого края — открывает панель новостей.
             dbtn = new Border { Width = 34, Height = 150, Background = K.B(0x38F0103C), BorderBrush = K.B(0x99F0103C), BorderThickness = new Thickness(1, 1, 0, 1), Cursor = Cursors.Hand, Effect = K.Glow(0xFFF0103C, 18, 0.5) };
             var dl = K.Txt(K.Sp(K.Loc.CapConsole, 2), K.Head, 13, uint.MaxValue); dl.LayoutTransform = new RotateTransform(90);
-            dl.HorizontalAlignment = HorizontalAlignment.Center; dl.VerticalAlignment = PrineTo.Center;
+            dl.HorizontalAlignment = HorizontalAlignment.Center; dl.VerticalAlignment = VerticalAlignment.Center;
             dbtn.Child = dl;
             dbtnHost = K.At(K.WrapCache(dbtn), 1066, 120); dbtnX = new Xf(dbtnHost, 0, 0);
             dbtn.MouseLeftButtonDown += (s, e) => { e.Handled = true; drawerTarget = 1; };

@@ -22,6 +22,12 @@ using static PrineTo.Core.Loc;
 /// </summary>
 static class K {
     public static FontFamily Ui = new FontFamily("Segoe UI"), Logo, Head, Mono = new FontFamily("Consolas");
+    /// <summary>Переведённые подписи тем.</summary>
+    public static class Loc {
+        public static string Brand => T(PrineTo.Services.ProjectRegistry.Arena.Name);
+        public static string CapConsole => T("КОНСОЛЬ");
+        public static string CapNews => T("НОВОСТИ");
+    }
     public const uint Void = 0xFF07060B, Blood = 0xFFF0103C, BloodHi = 0xFFFF3355, Clot = 0xFF8A0A24, El = 0xFF2F86FF, Deep = 0xFF0C3A8C,
         Text = 0xFFF3F1F7, Ash = 0xFF9C96A8, Shade = 0xFF5B5566, Ok = 0xFF37E08A, Sky = 0xFF8FBAFF;
     /// <summary>
@@ -99,7 +105,7 @@ static class K {
     /// not change input.
     /// </summary>
     public static Grid WrapCache(UIElement e) { return new Grid { CacheMode = new BitmapCache { EnableClearType = false }, IsHitTestVisible = e.IsHitTestVisible, Children = { e } }; }
-    public static DropShadowEffect Glow(uint color, double radius, double opacity) { return new DropShadowEffect { Color = C(color), BlurRadius = radius, ShadowDepth = 0, Opacity = opacity }; }
+    public static DropShadowEffect Glow(uint color, double radius, double opacity = 1) { return new DropShadowEffect { Color = C(color), BlurRadius = radius, ShadowDepth = 0, Opacity = opacity }; }
     /// <summary>
     /// Stops alternate offset then colour, and both are unboxed exactly. Offsets must be double
     /// literals (0.0, not 0) and colours uint (0x...u), or the cast throws. An odd count runs past
