@@ -390,7 +390,7 @@ namespace PrineTo.Services
                 var signature = ComputeSignature(eventType, projectId, win32Code, cleanFile, cleanSummary);
                 // A report rejected by the cap, by the in-flight check or by the dedup window
                 // returns false without sending.
-                if (!TryReserveQuota(signature, occurredUtc))
+                if (!TryReserveQuota(signature, UtcNow))
                     return false;
 
                 var sent = false;

@@ -62,7 +62,7 @@ namespace PrineTo.Services
                 string s = segment.Trim();
                 // Windows drops trailing dots, so "..." and ". ." style segments are refused
                 // together with "..".
-                if (s.Length >= 2 && s.Trim('.').Length == 0) return false;
+                if (s.Length >= 2 && s.Trim('.', ' ').Length == 0) return false;
                 if (s.Length > 0 && s != ".") named = true;
             }
             return named;

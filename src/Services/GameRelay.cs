@@ -25,6 +25,16 @@ namespace PrineTo.Services
         internal const string Command = "--velletor-game-relay";
         internal const string Host = "203.0.113.10";
         private const string PublicKeyPin = "1066A559061B3A3FEA412F5598D46797B9C57C52BD37777572754856C399E357";
+
+        /// <summary>Tests: relay host instead of Host.</summary>
+        internal static string HostOverride { get; set; }
+
+        /// <summary>Tests: relay port instead of 8444.</summary>
+        internal static int? PortOverride { get; set; }
+
+        /// <summary>Tests: public key pin instead of PublicKeyPin.</summary>
+        internal static string PublicKeyPinOverride { get; set; }
+
         /// <summary>
         /// Both listeners bind to this loopback address, and Address must name the same world port
         /// that RunWorker binds: 3724 for arena, 13724 otherwise.
@@ -348,7 +358,7 @@ namespace PrineTo.Services
                         {
                             // A failed connect surfaces from Wait as AggregateException, which is
                             // caught below.
-                            if (!client.ConnectAsync(Host, 8444).Wait(TimeSpan.FromMilliseconds(2000)))
+                            if (!client.ConnectAsync(HostOverride ?? Host, PortOverride ?? 8444).Wait(TimeSpan.FromMilliseconds(2000)))
                                 throw new IOException("The verified relay did not accept the connection.");
                             stream = new SslStream(client.GetStream(), false, (_, cert, __, ___) =>
                             {
@@ -363,7 +373,7 @@ namespace PrineTo.Services
                                     if (now < leaf.NotBefore.ToUniversalTime() || now > leaf.NotAfter.ToUniversalTime())
                                         return false;
                                     string hash = BitConverter.ToString(sha.ComputeHash(leaf.GetPublicKey())).Replace("-", "");
-                                    return hash == PublicKeyPin;
+                                    return hash == (PublicKeyPinOverride ?? PublicKeyPin);
                                 }
                             });
                             client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
@@ -371,7 +381,7 @@ namespace PrineTo.Services
                             // them later.
                             stream.ReadTimeout = 2000;
                             stream.WriteTimeout = 2000;
-                            stream.AuthenticateAsClient(Host, null, System.Security.Authentication.SslProtocols.Tls12,
+                            stream.AuthenticateAsClient(HostOverride ?? Host, null, System.Security.Authentication.SslProtocols.Tls12,
                                 false);
                             // Layout is 'K','L','R','2', then the purpose byte, then 12 random
                             // bytes. The relay must echo all 17 bytes.

@@ -62,7 +62,10 @@ namespace PrineTo.Services
             return release;
         }
 
-        internal static bool AllowedTransport(Uri uri) => uri.Scheme == Uri.UriSchemeHttps;
+        /// <summary>Tests only: the scheme mirrors must use instead of https (a loopback server speaks http).</summary>
+        internal static string SchemeOverride { get; set; }
+
+        internal static bool AllowedTransport(Uri uri) => uri.Scheme == (SchemeOverride ?? Uri.UriSchemeHttps);
         internal static Version ParseVersion(string text)
         {
             if (!Version.TryParse(text, out Version parsed) || parsed.Build < 0 || parsed.Revision != -1 || parsed.ToString() != text) throw new InvalidDataException("Expected a three-part version.");

@@ -34,6 +34,9 @@ namespace PrineTo.Services
             "https://updates-mirror.velletor.example/update/catalogs/"
         };
 
+        /// <summary>Tests: catalog mirrors used in place of <see cref="Mirrors"/>.</summary>
+        internal static string[] MirrorsOverride { get; set; }
+
         private readonly ProjectProfile _project;
 
         internal ReleaseGameCatalogSource(ProjectProfile project) { _project = project; }
@@ -64,7 +67,7 @@ namespace PrineTo.Services
                 // therefore always misses, and the stored file is re-verified on a hit.
                 var cached = TryLoadCachedCatalog(_project, hash, size, releaseVersion);
                 if (cached != null) return cached;
-                foreach (string baseUrl in Mirrors)
+                foreach (string baseUrl in MirrorsOverride ?? Mirrors)
                 {
                     using (var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct))
                     {

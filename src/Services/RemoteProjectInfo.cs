@@ -23,6 +23,8 @@ namespace PrineTo.Services
     public static class RemoteProjectInfo
     {
         public const string BuiltinUrl = "https://velletor.example/api/launcher/v1/info";
+        /// <summary>Tests only: replaces BuiltinUrl.</summary>
+        internal static string BuiltinUrlOverride { get; set; }
         public const string CacheFileName = "project_info.json";
 
         /// <summary>Как часто читается файл обновления. Ошибка — см. RetryDelays.</summary>
@@ -61,6 +63,9 @@ namespace PrineTo.Services
                 Exponent = Convert.FromBase64String("AQAB"),
             },
         };
+
+        /// <summary>Tests only: replaces TrustedKeys.</summary>
+        internal static Dictionary<string, RSAParameters> TrustedKeysOverride { get; set; }
 
         static readonly JsonSerializerSettings JsonSettings = new JsonSerializerSettings {
             DateTimeZoneHandling = DateTimeZoneHandling.Utc,
@@ -216,7 +221,7 @@ namespace PrineTo.Services
 
         public static IReadOnlyList<string> Urls()
         {
-            var list = new List<string> { BuiltinUrl };
+            var list = new List<string> { BuiltinUrlOverride ?? BuiltinUrl };
             // Extra URLs come only from an already accepted signed payload. With no data, only
             // BuiltinUrl is polled.
             var extra = Current?.ConfigUrls ?? new List<string>();
@@ -323,7 +328,7 @@ namespace PrineTo.Services
             RSAParameters key;
             // The key id must exactly match an entry in TrustedKeys (ordinal, case-sensitive). A
             // missing id is rejected.
-            if (envelope.KeyId == null || !TrustedKeys.TryGetValue(envelope.KeyId, out key))
+            if (envelope.KeyId == null || !(TrustedKeysOverride ?? TrustedKeys).TryGetValue(envelope.KeyId, out key))
             { error = "неизвестный ключ подписи «" + envelope.KeyId + "»"; return null; }
 
             byte[] payload, signature;

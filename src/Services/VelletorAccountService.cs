@@ -182,11 +182,18 @@ namespace PrineTo.Services
                 finally { if (entered) _eligibilityGate.Release(); }
             }
         }
+        /// <summary>Tests: the Arena files origin accepted in place of http://203.0.113.30/.</summary>
+        internal static Uri ArenaFilesOriginOverride { get; set; }
+
+        /// <summary>Tests: the delivery origin used in place of https://arena-files.portal.example/.</summary>
+        internal static string ArenaDeliveryOriginOverride { get; set; }
+
         internal async Task<Uri> AuthorizeArenaDownloadAsync(Uri logicalUrl, CancellationToken ct)
         {
             // Only the manifest or paths under /files/ on this fixed host and default port are
             // accepted, with no query or fragment.
-            if (!logicalUrl.IsAbsoluteUri || logicalUrl.Scheme != Uri.UriSchemeHttp || logicalUrl.Host != "203.0.113.30" || !logicalUrl.IsDefaultPort || logicalUrl.UserInfo.Length != 0 || logicalUrl.Query.Length != 0 || logicalUrl.Fragment.Length != 0 || (logicalUrl.AbsolutePath != "/manifest.txt" && !logicalUrl.AbsolutePath.StartsWith("/files/", StringComparison.Ordinal))) throw new VelletorLoginException("Недопустимый адрес файлов Arena Copium.");
+            Uri filesOrigin = ArenaFilesOriginOverride ?? new Uri("http://203.0.113.30/");
+            if (!logicalUrl.IsAbsoluteUri || logicalUrl.Scheme != filesOrigin.Scheme || logicalUrl.Host != filesOrigin.Host || logicalUrl.Port != filesOrigin.Port || logicalUrl.UserInfo.Length != 0 || logicalUrl.Query.Length != 0 || logicalUrl.Fragment.Length != 0 || (logicalUrl.AbsolutePath != "/manifest.txt" && !logicalUrl.AbsolutePath.StartsWith("/files/", StringComparison.Ordinal))) throw new VelletorLoginException("Недопустимый адрес файлов Arena Copium.");
             await _arenaDeliveryGate.WaitAsync(ct).ConfigureAwait(false);
             try
             {
@@ -210,7 +217,7 @@ namespace PrineTo.Services
                     if (!Regex.IsMatch(prefix, "^/qa/[a-f0-9]{16}/\\z") || !Regex.IsMatch(token, "^HS256-[A-Za-z0-9_-]{43}\\z") || expiresIn < 30 || expiresIn > 90 || expires <= 0) throw new VelletorLoginException("Неверный ответ раздачи Arena Copium.");
                     // The grant is renewed 25 seconds before expiry, e.g. expires_in 60 renews 35
                     // seconds after the request.
-                    _arenaDelivery = new ArenaDeliveryGrant { AccessToken = account.AccessToken, Base = "https://arena-files.portal.example/bcdn_token=" + token + "&expires=" + expires.ToString(CultureInfo.InvariantCulture) + "&token_path=" + Uri.EscapeDataString(prefix) + prefix, RenewAt = requestedAt + Stopwatch.Frequency * (expiresIn - 25) };
+                    _arenaDelivery = new ArenaDeliveryGrant { AccessToken = account.AccessToken, Base = (ArenaDeliveryOriginOverride ?? "https://arena-files.portal.example/") + "bcdn_token=" + token + "&expires=" + expires.ToString(CultureInfo.InvariantCulture) + "&token_path=" + Uri.EscapeDataString(prefix) + prefix, RenewAt = requestedAt + Stopwatch.Frequency * (expiresIn - 25) };
                 }
                 LauncherAccountSession current = _current;
                 // This is checked again after the await because logout or a failed arena check may
