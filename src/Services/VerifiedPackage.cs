@@ -61,7 +61,7 @@ namespace PrineTo.Services
             var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
             try
             {
-                if (stream.Length != release.Size )
+                if (stream.Length != release.Size || Hash(stream) != release.Sha256)
                     throw new InvalidDataException("Package checksum or size mismatch.");
                 stream.Position = 0;
                 return stream;
@@ -110,6 +110,7 @@ namespace PrineTo.Services
                 catch (InvalidDataException ex)
                 {
                     // A mismatch creates no progress that could be resumed safely.
+                    File.Delete(partial);
                     lastError = ex;
                 }
                 catch (Exception ex) when (!ct.IsCancellationRequested
@@ -129,7 +130,7 @@ namespace PrineTo.Services
         private static async Task GetAsync(LauncherRelease release, Uri url, string path,
             CancellationToken ct)
         {
-            long position = 0;
+            long position = File.Exists(path) ? new FileInfo(path).Length : 0;
             if (position > release.Size) throw new InvalidDataException("Partial package is too large.");
             if (position == release.Size) return;
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
