@@ -1722,7 +1722,7 @@ namespace PrineTo.Services
 
             foreach (string rel0 in extraFiles)
             {
-                string rel = (rel0 ?? "").Replace('/', '\\');
+                string rel = (rel0 ?? "").Replace('/', Path.DirectorySeparatorChar);
                 try
                 {
                     if (GameClient.IsProtectedPath(rel, p, gameRoot))

@@ -122,18 +122,18 @@ namespace PrineTo.Tests
             svc.DownloadCompleted += (_, m) => done = m;
             Task job = svc.DownloadFullClientAsync(GameClient.Profile.FilesBaseUrl, _game);
 
-            await Until(() => Interlocked.Read(ref _slowLastFrom) == 0 && Volatile.Read(ref _slowOpen) > 0);
+            await Until(() => Interlocked.Read(ref _slowLastFrom) == 0 && Volatile.Read(ref _slowOpen) > 0, "transfer");
             await Task.Delay(500);
             svc.Pause();
             Assert.True(svc.IsPaused);
-            await Until(() => Volatile.Read(ref _slowOpen) == 0);
+            await Until(() => Volatile.Read(ref _slowOpen) == 0, "paused connection to close");
             int requests = Volatile.Read(ref _slowRequests);
             await Task.Delay(800);
             Assert.Equal(requests, Volatile.Read(ref _slowRequests));
 
             svc.Pause();
             Assert.False(svc.IsPaused);
-            await Until(() => Volatile.Read(ref _slowRequests) > requests);
+            await Until(() => Volatile.Read(ref _slowRequests) > requests, "resumed request");
             Assert.True(Interlocked.Read(ref _slowLastFrom) > 0, "resume started the file over");
 
             svc.Cancel();
@@ -192,10 +192,9 @@ namespace PrineTo.Tests
 
             var result = DownloadService.CleanupExtraFilesSafe(manifest, _game, profile);
 
-            // Both strays are found. Only the root one is checked for deletion: DeleteExtraFiles
-            // joins Data paths with a backslash, which is a separator on Windows only.
             Assert.Equal(ExtraSkip.None, result.Skip);
             Assert.Equal(2, result.Found);
+            Assert.False(File.Exists(Path.Combine(_game, "Data", "stray.mpq")));
             Assert.False(File.Exists(Path.Combine(_game, "stray.mpq")));
             foreach (string rel in kept.Concat(_files.Keys)) Assert.True(File.Exists(Path.Combine(_game, rel)), rel);
         }
@@ -293,10 +292,10 @@ namespace PrineTo.Tests
             File.WriteAllBytes(full, bytes);
         }
 
-        private static async Task Until(Func<bool> condition)
+        private static async Task Until(Func<bool> condition, string what)
         {
-            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(8));
-            while (!condition()) await Task.Delay(20, cts.Token);
+            for (var sw = System.Diagnostics.Stopwatch.StartNew(); !condition(); await Task.Delay(20))
+                Assert.True(sw.Elapsed < TimeSpan.FromSeconds(8), "timed out waiting: " + what);
         }
 
         private static string ManifestText(Dictionary<string, byte[]> files, string rel = null, long size = 0)

@@ -28,17 +28,19 @@ namespace PrineTo.Tests
 
         /// <summary>
         /// Plays the verified relay on 127.0.0.1: TLS with a self-signed certificate, echoes the
-        /// 17-byte challenge, answers 1 to the 1 that makes a channel live, then answers "ping" with "pong".
+        /// 17-byte challenge (or a changed copy), answers 1 to the 1 that makes a channel live, then answers "ping" with "pong".
         /// </summary>
         private sealed class RelayServer : IDisposable
         {
             private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
             private readonly X509Certificate2 _cert;
+            private readonly bool _garbleEcho;
             public readonly ConcurrentQueue<byte> Purposes = new ConcurrentQueue<byte>();
             public readonly ConcurrentQueue<string> GameBytes = new ConcurrentQueue<string>();
 
-            public RelayServer()
+            public RelayServer(bool garbleEcho = false)
             {
+                _garbleEcho = garbleEcho;
                 using (var key = ECDsa.Create(ECCurve.NamedCurves.nistP256))
                     _cert = new CertificateRequest("CN=relay", key, HashAlgorithmName.SHA256)
                         .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
@@ -73,6 +75,7 @@ namespace PrineTo.Tests
                         var challenge = new byte[17];
                         await tls.ReadExactlyAsync(challenge, cts.Token);
                         Purposes.Enqueue(challenge[4]);
+                        if (_garbleEcho) challenge[16] ^= 0xFF;
                         await tls.WriteAsync(challenge, cts.Token);
                         var one = new byte[1];
                         await tls.ReadExactlyAsync(one, cts.Token);
@@ -82,7 +85,7 @@ namespace PrineTo.Tests
                         await tls.ReadExactlyAsync(ping, cts.Token);
                         GameBytes.Enqueue(Encoding.ASCII.GetString(ping));
                         await tls.WriteAsync(Encoding.ASCII.GetBytes("pong"), cts.Token);
-                        await tls.ReadAsync(one, cts.Token);
+                        _ = await tls.ReadAsync(one, cts.Token);
                     }
                     catch (Exception) { }
                 }
@@ -181,26 +184,28 @@ namespace PrineTo.Tests
                 {
                     using (var worker = new RelayWorker("arena"))
                     {
-                        Assert.Equal("READY", worker.FirstLine());
-                        // Both channels were opened for arena: world (1) and realm (2).
-                        Assert.Equal(new byte[] { 1, 2 }, relay.Purposes.OrderBy(b => b).ToArray());
-                        worker.Stdin.WriteLine(game.Id.ToString());
-
-                        // The game's world connection, on the address the realmlist names (GameRelay.Address).
-                        using (var client = new TcpClient())
-                        using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
+                        try
                         {
-                            client.ConnectAsync("127.0.100.200", 3724, cts.Token).AsTask().Wait(cts.Token);
-                            NetworkStream s = client.GetStream();
-                            s.Write(Encoding.ASCII.GetBytes("ping"));
-                            var answer = new byte[4];
-                            s.ReadExactlyAsync(answer, cts.Token).AsTask().Wait(cts.Token);
-                            Assert.Equal("pong", Encoding.ASCII.GetString(answer));
-                        }
-                        Assert.Equal(new[] { "ping" }, relay.GameBytes.ToArray());
+                            Assert.Equal("READY", worker.FirstLine());
+                            // Both channels were opened for arena: world (1) and realm (2).
+                            Assert.Equal(new byte[] { 1, 2 }, relay.Purposes.OrderBy(b => b).ToArray());
+                            worker.Stdin.WriteLine(game.Id.ToString());
 
-                        Assert.False(worker.Ended(0));
-                        game.Kill();
+                            // The game's world connection, on the address the realmlist names (GameRelay.Address).
+                            using (var client = new TcpClient())
+                            using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5)))
+                            {
+                                client.ConnectAsync("127.0.100.200", 3724, cts.Token).AsTask().Wait(cts.Token);
+                                NetworkStream s = client.GetStream();
+                                s.Write(Encoding.ASCII.GetBytes("ping"));
+                                var answer = new byte[4];
+                                s.ReadExactlyAsync(answer, cts.Token).AsTask().Wait(cts.Token);
+                                Assert.Equal("pong", Encoding.ASCII.GetString(answer));
+                            }
+                            Assert.Equal(new[] { "ping" }, relay.GameBytes.ToArray());
+                            Assert.False(worker.Ended(0));
+                        }
+                        finally { game.Kill(); }
                         Assert.True(worker.Ended(10), "the helper did not stop when the game exited");
                         Assert.Null(worker.Fault);
                         Assert.Equal("", worker.Stderr.ToString());
@@ -211,20 +216,21 @@ namespace PrineTo.Tests
                     GameRelay.HostOverride = null;
                     GameRelay.PortOverride = null;
                     GameRelay.PublicKeyPinOverride = null;
-                    try { game.Kill(); } catch (Exception) { }
                 }
             }
         }
 
-        [Fact]
-        public void RelayHelperRefusesRelayWithAnotherKeyAndNeverSaysReady()
+        [Theory]
+        [InlineData(true, false)]   // certificate with another key than the pin
+        [InlineData(false, true)]   // right key, challenge not echoed as sent
+        public void RelayHelperRefusesUnverifiedRelayAndNeverSaysReady(bool otherKey, bool garbleEcho)
         {
-            using (var relay = new RelayServer())
+            using (var relay = new RelayServer(garbleEcho))
             using (var other = new RelayServer())
             {
                 GameRelay.HostOverride = "127.0.0.1";
                 GameRelay.PortOverride = relay.Port;
-                GameRelay.PublicKeyPinOverride = other.Pin;
+                GameRelay.PublicKeyPinOverride = otherKey ? other.Pin : relay.Pin;
                 try
                 {
                     using (var worker = new RelayWorker("arena"))
@@ -233,7 +239,8 @@ namespace PrineTo.Tests
                         Assert.True(worker.Ended(10));
                         Assert.Null(worker.Fault);
                         Assert.StartsWith("IOException: Could not verify a data path", worker.Stderr.ToString());
-                        Assert.Empty(relay.Purposes);
+                        // A certificate with another key gets no challenge at all.
+                        Assert.Equal(otherKey, relay.Purposes.IsEmpty);
                     }
                 }
                 finally
@@ -249,7 +256,8 @@ namespace PrineTo.Tests
 
         /// <summary>
         /// An auth and a world server on 127.0.0.1. The auth server answers the logon probe with
-        /// 0 0 authCode; the world server greets with an auth challenge of worldSize bytes.
+        /// 0 0 authCode; the world server greets with an auth challenge of worldSize bytes (0: no
+        /// world server, its port closed).
         /// </summary>
         private sealed class RealmServer : IDisposable
         {
@@ -260,6 +268,9 @@ namespace PrineTo.Tests
             {
                 _auth.Start();
                 _world.Start();
+                AuthPort = ((IPEndPoint)_auth.LocalEndpoint).Port;
+                WorldPort = ((IPEndPoint)_world.LocalEndpoint).Port;
+                if (worldSize == 0) _world.Stop();
                 Serve(_auth, async (s, t) =>
                 {
                     await s.ReadExactlyAsync(new byte[46], t);
@@ -276,8 +287,8 @@ namespace PrineTo.Tests
                 });
             }
 
-            public int AuthPort => ((IPEndPoint)_auth.LocalEndpoint).Port;
-            public int WorldPort => ((IPEndPoint)_world.LocalEndpoint).Port;
+            public int AuthPort { get; }
+            public int WorldPort { get; }
 
             private static void Serve(TcpListener listener, Func<NetworkStream, CancellationToken, Task> answer)
             {
@@ -296,7 +307,7 @@ namespace PrineTo.Tests
                                 try
                                 {
                                     await answer(c.GetStream(), cts.Token);
-                                    await c.GetStream().ReadAsync(new byte[64], cts.Token);
+                                    _ = await c.GetStream().ReadAsync(new byte[64], cts.Token);
                                 }
                                 catch (Exception) { }
                             }
@@ -346,6 +357,7 @@ namespace PrineTo.Tests
         [InlineData((byte)4, 40, true)]    // auth answers "suspended" (4): still a live server
         [InlineData((byte)1, 40, false)]   // any other auth answer
         [InlineData((byte)0, 600, false)]  // world greeting larger than an auth challenge can be
+        [InlineData((byte)0, 0, false)]    // auth alone: the world port must answer too
         public async Task ProbeCountsOnlyLiveAuthAndWorldAnswers(byte authCode, int worldSize, bool live)
         {
             using (var server = new RealmServer(authCode, worldSize))
@@ -444,6 +456,10 @@ namespace PrineTo.Tests
                 File.WriteAllText(Path.Combine(dir, "Game64.exe"), "exe64 BODY");
                 Assert.True(GameClient.PlanFetch64(manifest, dir).Ready);
                 Assert.Equal(new[] { "Game64.exe" }, GameClient.Verify64(manifest, dir));
+
+                // Another size: fetched again.
+                File.WriteAllText(Path.Combine(dir, "Game64.exe"), "exe64");
+                Assert.Equal(new[] { "Game64.exe" }, GameClient.PlanFetch64(manifest, dir).ToDownload.Select(f => f.Path));
             });
         }
 
