@@ -92,7 +92,7 @@ namespace PrineTo.UI.ArenaClassic
         internal string DetailText { get { return IsArena && !vm.MaintenanceActive ? vm.MessageText ?? "" : IsArena ? vm.MaintenanceText : ""; } }
         internal string PlayBlockReason { get { return IsArena ? vm.ArenaPlayBlockReason : ""; } }
         internal string PillText { get { return IsArena && !string.IsNullOrEmpty(vm.ServerStatusText) ? vm.ServerStatusText : "…"; } }
-        internal int SrvState { get { return IsArena ? (vm.ServerStatusLevel == "ok" ? 1 : vm.ServerStatusLevel == "warn" ? 1 : vm.ServerStatusLevel == "down" ? -1 : 0) : 0; } }
+        internal int SrvState { get { return IsArena ? (vm.ServerStatusLevel == "ok" ? 1 : vm.ServerStatusLevel == "warn" ? 1 : vm.ServerStatusLevel == "down" ? 2 : 0) : 0; } }
         internal string Players { get { return IsArena ? vm.ArenaServerPlayers : null; } }
         internal WindowState WindowState { set { var window = Window.GetWindow(this); if (window != null) window.WindowState = value; } }
 
