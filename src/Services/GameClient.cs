@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
-using System.Text;
 using PrineTo.Models;
 
 namespace PrineTo.Services
@@ -329,37 +327,9 @@ namespace PrineTo.Services
             return found;
         }
 
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern IntPtr OpenProcess(uint access, bool inherit, int processId);
-
-        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode, EntryPoint = "QueryFullProcessImageNameW")]
-        private static extern bool QueryFullProcessImageName(IntPtr process, int flags, StringBuilder name, ref int size);
-
-        [DllImport("kernel32.dll")]
-        private static extern bool CloseHandle(IntPtr handle);
-
-        /// <summary>
-        /// Full path of the process image, or null. MainModule fails from a 32-bit launcher on a
-        /// 64-bit client and on elevated processes, so the limited-information query (0x1000)
-        /// comes first. Without kernel32 (tests) MainModule is the only way.
-        /// </summary>
+        /// <summary>Full path of the process image, or null when it cannot be read.</summary>
         private static string ImagePath(Process p)
         {
-            try
-            {
-                IntPtr h = OpenProcess(0x1000, false, p.Id);
-                if (h != IntPtr.Zero)
-                {
-                    try
-                    {
-                        var sb = new StringBuilder(1024);
-                        int size = sb.Capacity;
-                        if (QueryFullProcessImageName(h, 0, sb, ref size)) return sb.ToString(0, size);
-                    }
-                    finally { CloseHandle(h); }
-                }
-            }
-            catch { }
             try { return p.MainModule?.FileName; }
             catch { return null; }
         }

@@ -16,15 +16,6 @@ namespace PrineTo.Tests
     {
         private static readonly string AccessToken = new string('a', 64);
 
-        /// <summary>The session store without DPAPI: Clear(null) always clears, a token only its own session.</summary>
-        private sealed class MemoryStore : ILauncherSessionStore
-        {
-            public LauncherAccountSession Saved;
-            public LauncherAccountSession Load() => Saved;
-            public void Save(LauncherAccountSession s) => Saved = s;
-            public void Clear(string expectedToken) { if (expectedToken == null || Saved?.AccessToken == expectedToken) Saved = null; }
-        }
-
         /// <summary>Plays the Velletor site: a pairing, then the given replies to the token polls in turn
         /// (a token whose verifier does not match the pairing's challenge gets 403), and logout.</summary>
         private static LocalHttp Velletor(List<string> calls, params (int Status, string Body)[] tokenReplies)
@@ -74,7 +65,7 @@ namespace PrineTo.Tests
         public async Task SignInPairsWaitsForConfirmationAndSignsInThenSignOutClearsTheSession()
         {
             var calls = new List<string>();
-            var store = new MemoryStore();
+            var store = new MemorySessionStore();
             using (var server = Velletor(calls, Pending, Granted))
             using (var service = new VelletorAccountService(new Uri(server.Url), store))
             using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
@@ -88,14 +79,14 @@ namespace PrineTo.Tests
                 Assert.Equal("tester_1", session.GameLogin);
                 Assert.Same(session, service.Current);
                 Assert.True(service.HasValidSession);
-                Assert.Same(session, store.Saved);
+                Assert.Same(session, store.Session);
                 Assert.Equal(2, calls.Count(c => c.StartsWith("POST /api/launcher/v1/token ")));   // pending, then the token
 
                 await service.LogoutAsync(cts.Token);
 
                 Assert.Null(service.Current);
                 Assert.False(service.HasValidSession);
-                Assert.Null(store.Saved);
+                Assert.Null(store.Session);
                 Assert.Contains("POST /api/launcher/v1/device/logout Bearer " + AccessToken, calls);
             }
         }
@@ -105,7 +96,7 @@ namespace PrineTo.Tests
         [InlineData(410, "expired_token", "Срок подтверждения истёк. Начните вход заново.")]
         public async Task SignInRefusedOrExpiredOnTheSiteEndsWithItsMessageAndNoSession(int status, string error, string message)
         {
-            var store = new MemoryStore();
+            var store = new MemorySessionStore();
             using (var server = Velletor(new List<string>(), (status, "{\"error\":\"" + error + "\"}")))
             using (var service = new VelletorAccountService(new Uri(server.Url), store))
             using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
@@ -114,7 +105,7 @@ namespace PrineTo.Tests
 
                 Assert.Equal(message, ex.Message);
                 Assert.Null(service.Current);
-                Assert.Null(store.Saved);
+                Assert.Null(store.Session);
             }
         }
 

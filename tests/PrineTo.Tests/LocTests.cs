@@ -13,8 +13,7 @@ namespace PrineTo.Tests
                 Loc.Set("en");
                 Assert.Equal("RETRY", Loc.T("ПОВТОРИТЬ"));                       // LocEn
                 Assert.Equal("No project selected", Loc.T("Проект не выбран"));  // LocTerraUi
-                Assert.Equal("{1} free on drive {0}".Replace("{1}", "5 GB").Replace("{0}", "C:"),
-                    Loc.F("на диске {0} свободно {1}", "C:", "5 GB"));           // LocTerraFlow
+                Assert.Equal("5 GB free on drive C:", Loc.F("на диске {0} свободно {1}", "C:", "5 GB")); // LocTerraFlow
                 Assert.Equal("file", Loc.Plural(1, "файл", "файла", "файлов"));
                 Assert.Equal("files", Loc.Plural(2, "файл", "файла", "файлов"));
                 Assert.Equal("files", Loc.Plural(5, "файл", "файла", "файлов"));

@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
+using PrineTo.Services;
 using Xunit;
 
 // The launcher keeps its state in statics (settings dir, selected profile, proxy, overrides):
@@ -92,5 +93,14 @@ namespace PrineTo.Tests
             Environment.SetEnvironmentVariable("TERRA_LAUNCHER_DATA_DIR", null);
             try { Directory.Delete(Path, true); } catch (Exception) { }
         }
+    }
+
+    /// <summary>The account session store without DPAPI (not on Linux .NET): Clear(null) always clears, a token only its own session.</summary>
+    internal sealed class MemorySessionStore : ILauncherSessionStore
+    {
+        public LauncherAccountSession Session;
+        public LauncherAccountSession Load() => Session;
+        public void Save(LauncherAccountSession s) => Session = s;
+        public void Clear(string expectedToken) { if (expectedToken == null || Session?.AccessToken == expectedToken) Session = null; }
     }
 }

@@ -56,14 +56,6 @@ namespace PrineTo.Tests
             public void Dispose() => File.Delete(Settings);
         }
 
-        private sealed class MemorySessionStore : ILauncherSessionStore
-        {
-            public LauncherAccountSession Session;
-            public LauncherAccountSession Load() => Session;
-            public void Save(LauncherAccountSession s) => Session = s;
-            public void Clear(string expectedToken) { if (expectedToken == null || Session?.AccessToken == expectedToken) Session = null; }
-        }
-
         [Fact]
         public async Task ElvezoCheckReadsTheSignedCatalogFromAMirrorAndListsTheFilesToFetch()
         {
