@@ -62,7 +62,12 @@ namespace PrineTo
             Core.Loc.Changed += () => _tray?.Relabel();
             _vm.GameLaunched += OnGameLaunched;
             // The theme follows the selected project and the remote changes of its visual.
-            _vm.ProjectChanged += (_, __) => TerraTheme.Apply(ProjectVisuals.For(_vm.SelectedProjectId), true);
+            _vm.ProjectChanged += (_, __) =>
+            {
+                var visual = ProjectVisuals.For(_vm.SelectedProjectId);
+                TerraTheme.Apply(visual, true);
+                TerraTheme.ApplyFonts(visual);
+            };
             ProjectVisuals.Changed += ApplyVisual;
             Activated += (_, __) => _vm.TriggerCatalogProbeIfStale();
             StateChanged += (_, __) => Ambient.Paused = WindowState == WindowState.Minimized || !IsVisible;
@@ -350,10 +355,20 @@ namespace PrineTo
                 _vm.RepairCommand.Execute(null);
         }
 
-        private void ApplyVisual() => TerraTheme.Apply(ProjectVisuals.For(_vm.SelectedProjectId), false);
+        private void ApplyVisual()
+        {
+            var visual = ProjectVisuals.For(_vm.SelectedProjectId);
+            TerraTheme.Apply(visual, false);
+            TerraTheme.ApplyFonts(visual);
+        }
 
         /// <summary>Облегчённый режим (настройка или сам, см. <see cref="AutoLightMode"/>) гасит декоративные циклы.</summary>
-        private void ApplyLightMode() => Ambient.Enabled = !(_vm.Settings.LightMode || AutoLightMode);
+        private void ApplyLightMode()
+        {
+            bool light = _vm.Settings.LightMode || AutoLightMode;
+            Ambient.Enabled = !light;
+            ArenaView.SetQuiet(light);
+        }
 
         private void CommunityBtn_Click(object sender, RoutedEventArgs e)
         {

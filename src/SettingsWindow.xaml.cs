@@ -66,6 +66,7 @@ namespace PrineTo
                                               : Core.Loc.T("КЛИЕНТ ИГРЫ");
 
             ShowPath();
+            ApplyLayout(WindowHeight);
 
             KeyDown += (_, e) =>
             {

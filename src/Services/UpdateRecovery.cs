@@ -281,7 +281,7 @@ namespace PrineTo.Services
                 WriteAtomic(Path.Combine(home, "rejected-" + tx.Version), Encoding.ASCII.GetBytes(tx.Hash));
                 // Stage kept no fallback because the old version was below the minimum.
                 if (tx.OldHash.Length == 0) throw new InvalidDataException("Предыдущая версия ниже обязательного минимума. Требуется исправленный установщик Velletor.");
-                LauncherRelease current = LauncherUpdater.ResolveAsync(CancellationToken.None, allowCached: true, background: false).GetAwaiter().GetResult();
+                LauncherRelease current = LauncherUpdater.ResolveAsync(CancellationToken.None).GetAwaiter().GetResult();
                 // Rollback also needs the current release policy to still allow the old version
                 // with the exact size and hash recorded at Stage.
                 if (Version.Parse(tx.OldVersion) < current.Minimum || !current.Fallbacks.TryGetValue(tx.OldVersion, out var recovery) || recovery.Size != tx.OldBytes || recovery.Hash != tx.OldHash)

@@ -388,27 +388,30 @@ namespace PrineTo.ViewModels
         }
 
         /// <summary>
-        /// Deletes the game's Cache\WDB (names and icons the client caches). A failure is logged
-        /// and never stops the launch.
+        /// Deletes the game's Cache\WDB and Cache\WDB64 (names and icons the 32- and 64-bit clients
+        /// cache). A failure is logged and never stops the launch.
         /// </summary>
         private static void ClearGameCache(string gameDir)
         {
-            string wdb = Path.Combine(gameDir, "Cache", "WDB");
-            try
+            foreach (string name in new[] { "WDB", "WDB64" })
             {
-                if (!Directory.Exists(wdb)) return;
-                // A link would lead the deletion out of the game folder, so it is left alone.
-                if (GameClient.IsReparsePoint(wdb) || GameClient.IsBehindReparsePoint(gameDir, wdb))
+                string wdb = Path.Combine(gameDir, "Cache", name);
+                try
                 {
-                    FileLogger.Warn("Кэш игры не очищен: Cache\\WDB — ссылка");
-                    return;
+                    if (!Directory.Exists(wdb)) continue;
+                    // A link would lead the deletion out of the game folder, so it is left alone.
+                    if (GameClient.IsReparsePoint(wdb) || GameClient.IsBehindReparsePoint(gameDir, wdb))
+                    {
+                        FileLogger.Warn("Кэш игры не очищен: Cache\\" + name + " — ссылка");
+                        continue;
+                    }
+                    Directory.Delete(wdb, true);
+                    FileLogger.Info("Кэш игры очищен: Cache\\" + name);
                 }
-                Directory.Delete(wdb, true);
-                FileLogger.Info("Кэш игры очищен: Cache\\WDB");
-            }
-            catch (Exception ex)
-            {
-                FileLogger.Warn("Кэш игры не очищен: " + ex.Message);
+                catch (Exception ex)
+                {
+                    FileLogger.Warn("Кэш игры не очищен: " + ex.Message);
+                }
             }
         }
 
