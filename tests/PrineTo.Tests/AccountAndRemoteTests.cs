@@ -17,11 +17,11 @@ namespace PrineTo.Tests
         private static readonly string AccessToken = new string('a', 64);
 
         /// <summary>Plays the Velletor site: a pairing, then the given replies to the token polls in turn
-        /// (a token whose verifier does not match the pairing's challenge gets 403), and logout.</summary>
+        /// (a token whose verifier does not match the pairing's challenge gets 403), the granted account, and logout.</summary>
         private static LocalHttp Velletor(List<string> calls, params (int Status, string Body)[] tokenReplies)
         {
             LocalHttp server = null;
-            string challenge = null;
+            string challenge = null, grant = null;
             int poll = 0;
             server = new LocalHttp(ctx =>
             {
@@ -48,8 +48,10 @@ namespace PrineTo.Tests
                         (status, reply) = sent != challenge || (string)body["device_code"] != new string('d', 64)
                             ? (403, "{\"error\":\"invalid_grant\"}")
                             : tokenReplies[Math.Min(poll++, tokenReplies.Length - 1)];
+                        if (status == 200) grant = reply;
                     }
                 }
+                else if (path == "/api/launcher/v1/device") reply = grant;
                 else if (path == "/api/launcher/v1/device/logout") reply = "{}";
                 else { status = 404; reply = "{}"; }
                 return LocalHttp.Send(ctx, Encoding.UTF8.GetBytes(reply), status);
@@ -106,6 +108,29 @@ namespace PrineTo.Tests
                 Assert.Equal(message, ex.Message);
                 Assert.Null(service.Current);
                 Assert.Null(store.Session);
+            }
+        }
+
+        [Fact]
+        public async Task ArenaWithoutTesterApprovalGivesNoAccessAndNoDeliveryGrant()
+        {
+            var calls = new List<string>();
+            using (var server = Velletor(calls, (200, Granted.Item2.Replace("\"arena_allowed\":true", "\"arena_allowed\":false"))))
+            using (var service = new VelletorAccountService(new Uri(server.Url), new MemorySessionStore()))
+            using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
+            {
+                await service.LoginAsync(_ => { }, "en", cts.Token);
+                VelletorAccountService.ArenaFilesOriginOverride = new Uri(server.Url);
+                try
+                {
+                    Assert.False(await service.CheckArenaAccessAsync(cts.Token));
+                    Assert.Equal("tester_approval_required", service.Current.ArenaAccessReason);
+                    await Assert.ThrowsAsync<VelletorLoginException>(() => service.AuthorizeArenaDownloadAsync(new Uri(server.Url + "manifest.txt"), cts.Token));
+                }
+                finally { VelletorAccountService.ArenaFilesOriginOverride = null; }
+
+                Assert.Contains(calls, c => c.StartsWith("GET /api/launcher/v1/device Bearer "));
+                Assert.DoesNotContain(calls, c => c.Contains("/projects/arena/delivery"));
             }
         }
 

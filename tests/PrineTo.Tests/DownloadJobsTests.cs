@@ -18,7 +18,8 @@ namespace PrineTo.Tests
 {
     /// <summary>
     /// Download jobs against a file server on 127.0.0.1: install, file check, broken downloads,
-    /// pause/resume/cancel, settings, realmlist, extra-file cleanup and the SOCKS5 proxy path.
+    /// pause/resume/cancel, settings, realmlist, extra-file cleanup, the SOCKS5 proxy path and the
+    /// player's country that decides whether downloads go through it.
     /// </summary>
     public class DownloadJobsTests : IDisposable
     {
@@ -174,7 +175,8 @@ namespace PrineTo.Tests
             foreach (string locale in new[] { "enUS", "ruRU" })
                 Assert.Equal("set realmlist 203.0.113.30\r\n", File.ReadAllText(Path.Combine(_game, "Data", locale, "realmlist.wtf")));
             Assert.Equal("SET gxWindow \"1\"\r\nSET realmList \"203.0.113.30\"\r\n", File.ReadAllText(Path.Combine(_game, "WTF", "Config.wtf")));
-            Assert.True(ProjectRegistry.Arena.IsRealmlistAllowed("203.0.113.30"));
+            Assert.True(ProjectRegistry.Arena.IsRealmlistAllowed(ArenaGameRoute.Direct));
+            Assert.True(ProjectRegistry.Arena.IsRealmlistAllowed(ArenaGameRoute.Relay));
             Assert.False(ProjectRegistry.Arena.IsRealmlistAllowed("203.0.113.99"));
         }
 
@@ -216,6 +218,28 @@ namespace PrineTo.Tests
             foreach (var f in _files) Assert.Equal(f.Value, File.ReadAllBytes(Path.Combine(_game, f.Key)));
         }
 
+        [Fact]
+        public async Task PlayerCountryFromTheFirstServiceThatKnowsItDecidesTheDownloadProxy()
+        {
+            using var server = new LocalHttp(ctx => ctx.Request.RawUrl == "/country"
+                ? LocalHttp.Send(ctx, Encoding.UTF8.GetBytes("{\"country\":\"de\"}"))
+                : LocalHttp.Send(ctx, Encoding.UTF8.GetBytes("busy"), 503));
+            PlayerGeo.CountryServicesOverride = new[] { server.Url + "down", server.Url + "country" };
+            try
+            {
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+                var geo = await PlayerGeo.DetectAsync(false, true, 3000, cts.Token);
+
+                Assert.Equal("DE", geo.Country);
+                Assert.Equal("127.0.0.1", geo.CountrySource);
+                const string proxy = "http://127.0.0.1:3128";
+                Assert.True(DownloadProxy.Decide(proxy, new[] { "EU" }, "auto", geo.Country).UseProxy);
+                Assert.False(DownloadProxy.Decide(proxy, new[] { "RU", "BY" }, "auto", geo.Country).UseProxy);
+                Assert.True(DownloadProxy.Decide(proxy, new[] { "RU" }, "always", geo.Country).UseProxy);
+                Assert.False(DownloadProxy.Decide(proxy, new[] { "EU" }, "never", geo.Country).UseProxy);
+            }
+            finally { PlayerGeo.CountryServicesOverride = null; }
+        }
         // ---- helpers ----
 
         /// <summary>A Text-manifest project like Arena, with its list and files on the local server.</summary>

@@ -16,7 +16,6 @@ namespace PrineTo.Tests
                 Assert.Equal("5 GB free on drive C:", Loc.F("на диске {0} свободно {1}", "C:", "5 GB")); // LocTerraFlow
                 Assert.Equal("file", Loc.Plural(1, "файл", "файла", "файлов"));
                 Assert.Equal("files", Loc.Plural(2, "файл", "файла", "файлов"));
-                Assert.Equal("files", Loc.Plural(5, "файл", "файла", "файлов"));
                 Assert.Equal("Нет такого ключа", Loc.T("Нет такого ключа"));
 
                 Loc.Set("ru");

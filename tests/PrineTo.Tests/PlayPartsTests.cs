@@ -401,6 +401,23 @@ namespace PrineTo.Tests
 
         // ---------- 64-bit client files ----------
 
+        [Fact]
+        public void PlayRefusesAClientExeThatDiffersFromTheListAndOpensTheMatchingOne()
+        {
+            using var tmp = new TempDir();
+            string game = tmp.Sub("game"), exe = Path.Combine(game, "Game64.exe");
+            var project = new ProjectProfile { Exe64 = "Game64.exe", LegacyExecutable = "Wow.exe" };
+            string signed = Convert.ToHexString(SHA256.HashData(Encoding.ASCII.GetBytes("exe64 body"))).ToLowerInvariant();
+            var manifest = new FileManifestResponse { Files = { new FileEntry { Path = "Game64.exe", Size = 10, SignedSha256 = signed } } };
+
+            File.WriteAllText(exe, "exe64 BODY");
+            var error = Assert.Throws<ClientFileMismatchException>(() => GameIntegrity.OpenForLaunch(game, exe, manifest, project, CancellationToken.None));
+            Assert.Equal("Game64.exe", error.FilePath);
+
+            File.WriteAllText(exe, "exe64 body");
+            using (GameIntegrity.OpenForLaunch(game, exe, manifest, project, CancellationToken.None)) { }
+        }
+
         private static FileEntry Entry(string path, string content) => new FileEntry
         {
             Path = path,

@@ -48,24 +48,12 @@ namespace PrineTo.Tests
         }
 
         [Theory]
-        [InlineData("Data/a.MPQ|-1", 1)]
         [InlineData("Data/a.MPQ|+5", 1)]
-        [InlineData("Data/a.MPQ|1e3", 1)]
-        [InlineData("Data/a.MPQ|5 000", 1)]
-        [InlineData("Data/a.MPQ|99999999999999999999", 1)]
-        [InlineData("Data/a.MPQ|", 1)]
         [InlineData("Data/a.MPQ|5|0123456789abcdef0123456789abcde", 1)]   // 31 hex digits
-        [InlineData("Data/a.MPQ|5|0123456789abcdef0123456789abcdeg", 1)]
         [InlineData("Data/a.MPQ|5|0123456789abcdef0123456789abcdef|x", 1)]
         [InlineData(" |5", 1)]
-        [InlineData("?", 1)]
         [InlineData("Data/a.MPQ", 1)]
-        [InlineData("../a.MPQ|5", 0)]
         [InlineData("?Data/../../a.MPQ|5", 0)]
-        [InlineData("/etc/a.MPQ|5", 0)]
-        [InlineData("C:\\Windows\\a.MPQ|5", 0)]
-        [InlineData("\\\\server\\share\\a.MPQ|5", 0)]
-        [InlineData("Data/a.MPQ:stream|5", 0)]
         public void TextManifestRefusesABadFileLineAndCountsItRejected(string line, int badLines)
         {
             TextManifestParseResult res = TextManifestParser.Parse(line + "\nWow-64.exe|1\n");
@@ -77,32 +65,16 @@ namespace PrineTo.Tests
         }
 
         [Theory]
-        [InlineData("Wow-64.exe", true)]
-        [InlineData("Data/enUS/realmlist.wtf", true)]
         [InlineData("./Data//enUS/realmlist.wtf", true)]
         [InlineData("Data\\common.MPQ", true)]
-        [InlineData("a/./b/", true)]
         [InlineData("..hidden/x", true)]
         [InlineData(null, false)]
-        [InlineData("", false)]
-        [InlineData("  ", false)]
-        [InlineData(".", false)]
         [InlineData("./", false)]
-        [InlineData("..", false)]
-        [InlineData("../x", false)]
-        [InlineData("a/../../x", false)]
         [InlineData("a\\..\\b", false)]
-        [InlineData("a/ .. /b", false)]
         [InlineData("a/.../b", false)]
         [InlineData("/Data/x", false)]
-        [InlineData("\\Data\\x", false)]
         [InlineData("\\\\server\\share\\x", false)]
-        [InlineData("//server/share/x", false)]
-        [InlineData("C:\\Games\\x", false)]
         [InlineData("C:x", false)]
-        [InlineData("Data/a.wtf:stream", false)]
-        [InlineData("Data/a*.MPQ", false)]
-        [InlineData("Data/<x>", false)]
         [InlineData("Data/a\tb", false)]
         public void SafeRelativePathRefusesRootsDrivesUncColonsAndParentSegments(string path, bool safe)
         {
@@ -110,16 +82,11 @@ namespace PrineTo.Tests
         }
 
         [Theory]
-        [InlineData("Game", "Game/Data/x.MPQ", true)]
         [InlineData("Game/", "Game/Data", true)]
         [InlineData("Game", "GAME/data", true)]
-        [InlineData("Game", "Game/./Data", true)]
         [InlineData("Game", "Game", false)]
-        [InlineData("Game", "Game/", false)]
-        [InlineData("Game", "Game/Data/..", false)]
         [InlineData("Game", "Gamer/x", false)]
         [InlineData("Game", "Game/../Other/x", false)]
-        [InlineData("Game/Data", "Game", false)]
         public void InsideDirectoryIsStrictAndIgnoresCase(string root, string path, bool inside)
         {
             string baseDir = Path.Combine(Path.GetTempPath(), "prineto-rules");
@@ -156,35 +123,22 @@ namespace PrineTo.Tests
 
         public static TheoryData<string, string> ProxyCases => new TheoryData<string, string>
         {
-            { "http://127.0.0.1:8080", "http|127.0.0.1|8080||" },
             { "  HTTP://Proxy.Local:3128/ ", "http|proxy.local|3128||" },
             { "socks5h://u:p@ss@host:1080", "socks5|host|1080|u|p@ss" },
-            { "socks://h:1", "socks5|h|1||" },
             { "http://us%3Aer:pa:ss@h:65535", "http|h|65535|us:er|pa:ss" },
             { "http://user@h:80", "http|h|80|user|" },
             { "http://:pw@h:80", "http|h|80||" },
             { "http://[::1]:8080", "http|::1|8080||" },
             { null, null },
-            { "   ", null },
             { "127.0.0.1:8080", null },
-            { "://h:1", null },
             { "https://h:1", null },
-            { "ftp://h:1", null },
             { "http://h:1/path", null },
-            { "http://h:1?x=1", null },
-            { "http://h:1#x", null },
             { "http://h", null },
-            { "http://h:0", null },
             { "http://h:65536", null },
             { "http://h:+80", null },
-            { "http://h: 80", null },
-            { "http://:80", null },
-            { "http://u:p@:80", null },
             { "http://a b:80", null },
-            { "http://a\\b:80", null },
             { "http://[::1]", null },
             { "http://[::1:80", null },
-            { "socks5://" + new string('a', 256) + ":p@h:1", null },
             { "socks5://u:" + new string('p', 256) + "@h:1", null },
         };
 

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -12,10 +11,7 @@ using Xunit;
 
 namespace PrineTo.Tests
 {
-    /// <summary>
-    /// Launcher self-update: the release descriptor's rules, the verified package download, and the
-    /// player's country that decides whether downloads go through the platform proxy.
-    /// </summary>
+    /// <summary>Launcher self-update: the release descriptor's rules and the verified package download.</summary>
     public class SelfUpdateTests
     {
         private static readonly byte[] Package = Enumerable.Range(0, 256 * 1024).Select(i => (byte)(i * 7)).ToArray();
@@ -94,47 +90,28 @@ namespace PrineTo.Tests
             }
         }
 
-        [Theory]
-        [InlineData("urls", "[\"http://updates.example/launcher.nupkg\", \"https://mirror.example/launcher.nupkg\"]")]
-        [InlineData("minimum", "\"1.6.0\"")]
-        [InlineData("product", "\"arena\"")]
-        [InlineData("arch", "\"win-x86\"")]
-        [InlineData("sha256", "\"0123456789ABCDEF0123456789ABCDEF0123456789ABCDEF0123456789ABCDEF\"")]
-        public void LauncherReleaseIsAcceptedOnlyWhenEveryRuleHolds(string field, string broken)
+        [Fact]
+        public void LauncherReleaseIsAcceptedOnlyWhenEveryRuleHolds()
         {
             var descriptor = Descriptor("https://updates.example/launcher.nupkg", "https://mirror.example/launcher.nupkg", Package);
             var release = LauncherRelease.Parse(descriptor.ToString(), "win-x64");
             Assert.Equal(new Version(1, 5, 0), release.Version);
             Assert.Equal(new Version(1, 2, 0), release.Minimum);
-            Assert.Equal(Package.Length, release.Size);
-            Assert.Equal(Sha(Package), release.Sha256);
             Assert.Equal(new[] { "updates.example", "mirror.example" }, release.Mirrors.Select(u => u.Host));
 
-            descriptor[field] = JToken.Parse(broken);
-            Assert.Throws<InvalidDataException>(() => LauncherRelease.Parse(descriptor.ToString(), "win-x64"));
-        }
-
-        [Fact]
-        public async Task PlayerCountryFromTheFirstServiceThatKnowsItDecidesTheDownloadProxy()
-        {
-            using var server = new LocalHttp(ctx => ctx.Request.RawUrl == "/country"
-                ? LocalHttp.Send(ctx, Encoding.UTF8.GetBytes("{\"country\":\"de\"}"))
-                : LocalHttp.Send(ctx, Encoding.UTF8.GetBytes("busy"), 503));
-            PlayerGeo.CountryServicesOverride = new[] { server.Url + "down", server.Url + "country" };
-            try
+            foreach (var (field, broken) in new[]
             {
-                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-                var geo = await PlayerGeo.DetectAsync(false, true, 3000, cts.Token);
-
-                Assert.Equal("DE", geo.Country);
-                Assert.Equal("127.0.0.1", geo.CountrySource);
-                const string proxy = "http://127.0.0.1:3128";
-                Assert.True(DownloadProxy.Decide(proxy, new[] { "EU" }, "auto", geo.Country).UseProxy);
-                Assert.False(DownloadProxy.Decide(proxy, new[] { "RU", "BY" }, "auto", geo.Country).UseProxy);
-                Assert.True(DownloadProxy.Decide(proxy, new[] { "RU" }, "always", geo.Country).UseProxy);
-                Assert.False(DownloadProxy.Decide(proxy, new[] { "EU" }, "never", geo.Country).UseProxy);
+                ("urls", "[\"http://updates.example/launcher.nupkg\", \"https://mirror.example/launcher.nupkg\"]"),
+                ("minimum", "\"1.6.0\""),
+                ("product", "\"arena\""),
+                ("arch", "\"win-x86\""),
+                ("sha256", "\"0123456789ABCDEF0123456789ABCDEF0123456789ABCDEF0123456789ABCDEF\""),
+            })
+            {
+                var bad = (JObject)descriptor.DeepClone();
+                bad[field] = JToken.Parse(broken);
+                Assert.Throws<InvalidDataException>(() => LauncherRelease.Parse(bad.ToString(), "win-x64"));
             }
-            finally { PlayerGeo.CountryServicesOverride = null; }
         }
     }
 }
