@@ -62,12 +62,7 @@ namespace PrineTo
             Core.Loc.Changed += () => _tray?.Relabel();
             _vm.GameLaunched += OnGameLaunched;
             // The theme follows the selected project and the remote changes of its visual.
-            _vm.ProjectChanged += (_, __) =>
-            {
-                var visual = ProjectVisuals.For(_vm.SelectedProjectId);
-                TerraTheme.Apply(visual, true);
-                TerraTheme.ApplyFonts(visual);
-            };
+            _vm.ProjectChanged += (_, __) => ApplyVisual(true);
             ProjectVisuals.Changed += ApplyVisual;
             Activated += (_, __) => _vm.TriggerCatalogProbeIfStale();
             StateChanged += (_, __) => Ambient.Paused = WindowState == WindowState.Minimized || !IsVisible;
@@ -355,10 +350,12 @@ namespace PrineTo
                 _vm.RepairCommand.Execute(null);
         }
 
-        private void ApplyVisual()
+        private void ApplyVisual() => ApplyVisual(false);
+
+        private void ApplyVisual(bool animate)
         {
             var visual = ProjectVisuals.For(_vm.SelectedProjectId);
-            TerraTheme.Apply(visual, false);
+            TerraTheme.Apply(visual, animate);
             TerraTheme.ApplyFonts(visual);
         }
 
