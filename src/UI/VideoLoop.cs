@@ -445,7 +445,12 @@ namespace PrineTo.UI
             }
 
             if (element == _showing)
+            {
                 _showing = null;
+                var old = _pendingOld;
+                _pendingOld = null;
+                FadeOut(old, true);
+            }
             else if (_active != null)
                 _preloadFailed = true;
 
