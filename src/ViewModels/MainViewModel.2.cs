@@ -91,7 +91,7 @@ namespace PrineTo.ViewModels
         {
             // Hides only if the shown notice is still the one this flow put up. A notice that
             // replaced it is left visible.
-            if (_flowNotice.Length > 0 && LocalNoticeText == _flowNotice) HideLocalNotice();
+            if (_flowNotice.Length > 0 && _localNoticeRaw == _flowNotice) HideLocalNotice();
             _flowNotice = "";
         }
         private void HideLocalNotice() { LocalNoticeVisibility = Visibility.Collapsed; LocalNoticeText = ""; }
