@@ -24,7 +24,7 @@ namespace PrineTo.Core
             ["Пауза"] = "Pause",
             ["ИГРАТЬ БЕЗ ПРОВЕРКИ"] = "PLAY WITHOUT CHECK",
 
-            // ---- MainViewModel.2.cs: реалм, вылет 64 бит, смена проекта ----
+            // ---- MainViewModel.Startup.cs: реалм, вылет 64 бит, смена проекта ----
             ["АДРЕС СЕРВЕРА НЕ ЗАПИСАН"] = "SERVER ADDRESS NOT WRITTEN",
             ["Проверьте доступ к папке клиента и повторите проверку."] =
                 "Check access to the client folder and run the check again.",
@@ -39,7 +39,7 @@ namespace PrineTo.Core
             ["{0}: идёт работа с файлами клиента — сменить проект можно после её окончания."] =
                 "{0}: the client files are in use — you can switch projects once that finishes.",
 
-            // ---- MainViewModel.6.cs: допуск к Arena Copium ----
+            // ---- MainViewModel.ArenaAccess.cs: допуск к Arena Copium ----
             ["Чтобы играть, войдите через Velletor."] = "Sign in with Velletor to play.",
             ["К аккаунту не привязана игровая учётка Arena Copium."] = "No Arena Copium game account is linked to this account.",
             ["Для игры нужен допуск к закрытому тесту Arena Copium."] =

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace PrineTo.Core
 {
     /// <summary>
-    /// Проверка файлов, установка, загрузка и обновление клиента (MainViewModel.3/.4, DownloadService, DownloadEngine).
+    /// Проверка файлов, установка, загрузка и обновление клиента (MainViewModel.FileCheck/.Download, DownloadService, DownloadEngine).
     /// Ключи — русские исходные строки (как в коде/XAML), значения — английские;
     /// плейсхолдеры <c>{0}</c>/<c>{1}</c> — те же, что в ключе. Ключ не повторяет LocEn, LocEn17
     /// и другие таблицы LocTerra*.
@@ -12,7 +12,7 @@ namespace PrineTo.Core
     {
         public static readonly Dictionary<string, string> Map = new Dictionary<string, string>
         {
-            // ---- MainViewModel.3.cs: проверка файлов и решение (включая демо-экран) ----
+            // ---- MainViewModel.FileCheck.cs: проверка файлов и решение (включая демо-экран) ----
             ["1,52 ГБ / 4,10 ГБ  (файлов: 12/49)"] = "1.52 GB / 4.10 GB  (files: 12/49)",
             ["УСТАНОВКА"] = "INSTALLATION",
             ["Скачаем {0}"] = "Will download {0}",
@@ -56,7 +56,7 @@ namespace PrineTo.Core
                 "The file list has {0} without a checksum (MD5): {1}. The launcher can't detect if they are replaced — details are in the log.",
             ["64-битный клиент временно отключён сервером."] = "The 64-bit client is temporarily disabled by the server.",
 
-            // ---- MainViewModel.4.cs: 64-битный клиент, обновление, загрузка, причины сбоя ----
+            // ---- MainViewModel.Download.cs: 64-битный клиент, обновление, загрузка, причины сбоя ----
             ["Вышло обновление клиента — скачиваем: {0}."] = "A client update is out — downloading: {0}.",
             ["Вышло обновление клиента — начинаем загрузку."] = "A client update is out — starting the download.",
             ["Папка игры: пустая — для новой установки, или папка с клиентом Brightvale"] =
