@@ -93,7 +93,7 @@ namespace PrineTo.Core
             ["Закройте игру, если она запущена из этой папки, и попробуйте снова. Подробности — в журнале."] =
                 "Close the game if it is running from this folder and try again. Details are in the log.",
 
-            // ---- DownloadService.cs / DownloadEngine.2.cs: ход загрузки и итог ----
+            // ---- DownloadService.cs / DownloadEngine.cs: ход загрузки и итог ----
             ["переподключение…"] = "reconnecting…",
             ["Ошибка загрузки"] = "Download error",
             ["Недостаточно места на диске {0} — нужно ещё {1}, свободно {2}. Освободите место и нажмите «Повторить» — скачанное сохранится."] =

@@ -30,7 +30,7 @@ namespace PrineTo.Core
             ["Сайт Velletor временно недоступен. Повторите попытку."] =
                 "The Velletor site is temporarily unavailable. Try again.",
 
-            // ---- DownloadService.cs / DownloadEngine.2.cs: ошибки задания загрузки (EngineResult.Error → DownloadError) ----
+            // ---- DownloadService.cs / DownloadEngine.cs: ошибки задания загрузки (EngineResult.Error → DownloadError) ----
             ["Arena Copium: доступ только для одобренных тестеров."] = "Arena Copium: access for approved testers only.",
             ["Нет адреса подписанного выпуска."] = "The signed release has no address.",
             ["Выпуск не подтверждает файл."] = "The release does not confirm the file.",
