@@ -58,7 +58,7 @@ namespace PrineTo.Core
             // The first match wins in this order, so a key repeated in a later table is shadowed.
             // Regex patterns run only when no exact key exists.
             if (LocEn.Map.TryGetValue(ru, out e)) return e;
-            if (LocEn17.Map.TryGetValue(ru, out e)) return e;
+            if (LocEnClientChoice.Map.TryGetValue(ru, out e)) return e;
             if (LocTerra.Map.TryGetValue(ru, out e)) return e;
             if (TryTerraExtra(ru, out e)) return e;
             foreach (KeyValuePair<System.Text.RegularExpressions.Regex, string> p in LocEn.Patterns)

@@ -5,7 +5,7 @@ namespace PrineTo.Core
     /// <summary>
     /// Окна и диалоги: SettingsWindow (xaml и код), Dialogs, оформление ArenaClassic.
     /// Ключи — русские исходные строки (как в коде/XAML), значения — английские;
-    /// плейсхолдеры <c>{0}</c>/<c>{1}</c> — те же, что в ключе. Ключ не повторяет LocEn, LocEn17
+    /// плейсхолдеры <c>{0}</c>/<c>{1}</c> — те же, что в ключе. Ключ не повторяет LocEn, LocEnClientChoice
     /// и другие таблицы LocTerra*.
     /// </summary>
     public static class LocTerraUi

@@ -6,7 +6,7 @@ namespace PrineTo.Core
     /// Выбор клиента: 64/32-битный клиент, очистка кэша, повторные диалоги выбора.
     /// Ключи — русские исходные строки, значения — английские.
     /// </summary>
-    internal static class LocEn17
+    internal static class LocEnClientChoice
     {
         /// <summary>
         /// T searches this table second, after LocEn, so a key also present there takes LocEn's
