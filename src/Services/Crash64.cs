@@ -8,7 +8,7 @@ using PrineTo.Models;
 namespace PrineTo.Services
 {
     /// <summary>
-    /// Pure core of Launcher-owned Valor64 V10 diagnostics (spec-v10.md §2, §3, §5.1, §5.3).
+    /// Pure core of Launcher-owned Valor64 diagnostics.
     /// Input → ExitCode? + CrashFiles[] → Normal | Crash | Unknown; the state machine reacts
     /// to exactly one input. WMI exit observation, final file locking and UI stay at the edges.
     /// </summary>
@@ -29,7 +29,7 @@ namespace PrineTo.Services
         public const int MaxFilesToRead = 20;
 
         /// <summary>
-        /// "A text file is a Valor64 crash" check (spec-v10.md §3, §5.1): the "valor64"
+        /// "A text file is a Valor64 crash" check: the "valor64"
         /// marker is present, or the CrashRpt body contains "Stack Trace (x64 unwind)" (a
         /// line present only in 64-bit builds).
         /// </summary>
@@ -73,7 +73,7 @@ namespace PrineTo.Services
         }
 
         /// <summary>
-        /// Head of a `*Crash.txt` (up to 64 KB, spec-v10.md §3), read as Latin-1. When a NUL
+        /// Head of a `*Crash.txt` (up to 64 KB), read as Latin-1. When a NUL
         /// byte shows up in the first 512 bytes, the UTF-16LE decoding of the same bytes is
         /// appended as well. While the file is held by a writer (IOException) the read is
         /// retried up to <paramref name="attempts"/> times; a missing or inaccessible file,
@@ -111,7 +111,7 @@ namespace PrineTo.Services
                         return h;
                     }
                 }
-                catch (FileNotFoundException) { return null; }       // → ignore (§5.1 row 1)
+                catch (FileNotFoundException) { return null; }       // → ignore
                 catch (DirectoryNotFoundException) { return null; }  // → ignore
                 catch (UnauthorizedAccessException) { return null; } // → ignore
                 catch (IOException) { if (i + 1 < attempts) System.Threading.Thread.Sleep(Math.Max(0, delayMs)); }
@@ -121,7 +121,7 @@ namespace PrineTo.Services
         }
 
         /// <summary>
-        /// Our `*Crash.txt` files near a moment (spec-v10.md §3): the date comparison needs
+        /// Our `*Crash.txt` files near a moment: the date comparison needs
         /// no text read (NTFS metadata), then heads are examined newest first,
         /// at most <see cref="MaxFilesToRead"/> — the directory is writable by any tool.
         /// </summary>
@@ -218,7 +218,7 @@ namespace PrineTo.Services
         }
 
         /// <summary>
-        /// The handler for the next UI start (spec-v10.md §3 CheckPrevious): pending on the
+        /// The handler for the next UI start: pending on the
         /// settings + not running = classify each start. `null` — nothing to account
         /// (not launched, or Valor64.exe still running: an exit scan would destroy the evidence,
         /// and the callback removes the pair itself). `crashFiles` is an output for the dialog

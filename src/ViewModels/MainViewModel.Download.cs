@@ -23,7 +23,7 @@ namespace PrineTo.ViewModels
     /// </summary>
     public partial class MainViewModel : ViewModelBase, IDisposable
     {
-        #region Phase1: конфиг и подбор рабочего источника
+        #region Конфиг и подбор рабочего источника
 
         /// <summary>Докачивает недостающие файлы 64-битного клиента перед запуском.</summary>
         private async Task<bool> Ensure64FilesAsync()
