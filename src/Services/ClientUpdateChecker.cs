@@ -144,12 +144,12 @@ namespace PrineTo.Services
 
             try
             {
-                using (var timeoutCc = CancellationTokenSource.CreateLinkedTokenSource(ct))
+                using (var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct))
                 {
-                    timeoutCc.CancelAfter(ProbeTimeout);
+                    timeoutCts.CancelAfter(ProbeTimeout);
                     // Lightweight policy/hash read only — no unpack/catalog body download here.
                     JObject policy = await ReleaseTrust.ResolvePolicyAsync(
-                        projectId, "win-x64", timeoutCc.Token,
+                        projectId, "win-x64", timeoutCts.Token,
                         false, true).ConfigureAwait(false);
                     // Every field must match exactly. A missing field reads as null and fails, so
                     // "halted" must be present and false.

@@ -776,14 +776,14 @@ namespace PrineTo.Services
                             // The "sha256:" prefix keeps SHA-256 cache entries apart from MD5
                             // entries, which are keyed by the bare path.
                             string cacheRel = "sha256:" + entry.Path.Replace('\\', '/');
-                            string size256 = persistCache ? cache?.Get(cacheRel, fi) : null;
-                            if (size256 == null) {
-                                size256 = ComputeFileHash(localPath, SHA256.Create, ct, read => onBytes?.Invoke(entryStart + read, bytesTotal, entry.Path));
-                                if (persistCache) cache?.Put(cacheRel, fi, size256);
+                            string localSha256 = persistCache ? cache?.Get(cacheRel, fi) : null;
+                            if (localSha256 == null) {
+                                localSha256 = ComputeFileHash(localPath, SHA256.Create, ct, read => onBytes?.Invoke(entryStart + read, bytesTotal, entry.Path));
+                                if (persistCache) cache?.Put(cacheRel, fi, localSha256);
                             }
                             // The comparison is ordinal. A match needs the catalogue value in the
                             // same lowercase hex form that ComputeFileHash returns.
-                            if (size256 != entry.SignedSha256) result.Add(entry.Path);
+                            if (localSha256 != entry.SignedSha256) result.Add(entry.Path);
                         }
                     }
                     continue;
@@ -950,7 +950,7 @@ namespace PrineTo.Services
         {
             try
             {
-                using (HashAlgorithm md5 = createHash())
+                using (HashAlgorithm hash = createHash())
                 using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.SequentialScan))
                 {
                     byte[] buffer = new byte[1048576];
@@ -959,7 +959,7 @@ namespace PrineTo.Services
                     while ((bytesRead = fs.Read(buffer, 0, buffer.Length)) > 0)
                     {
                         ct.ThrowIfCancellationRequested();
-                        md5.TransformBlock(buffer, 0, bytesRead, null, 0);
+                        hash.TransformBlock(buffer, 0, bytesRead, null, 0);
                         done += bytesRead;
                         // Progress is reported at most once per 32 MB. For example, a 100 MB file
                         // reports at 32, 64 and 96 MB.
@@ -969,9 +969,9 @@ namespace PrineTo.Services
                             onRead(done);
                         }
                     }
-                    md5.TransformFinalBlock(Array.Empty<byte>(), 0, 0);
+                    hash.TransformFinalBlock(Array.Empty<byte>(), 0, 0);
                     // Lowercase hex with no dashes. MD5 callers compare it case-insensitively.
-                    return BitConverter.ToString(md5.Hash).Replace("-", "").ToLowerInvariant();
+                    return BitConverter.ToString(hash.Hash).Replace("-", "").ToLowerInvariant();
                 }
             }
             catch (OperationCanceledException) { throw; }
@@ -992,14 +992,14 @@ namespace PrineTo.Services
         {
             // Below 1 KB/s, or with nothing left, no estimate is shown.
             if (bytesLeft <= 0 || bytesPerSec < 1024) return "";
-            double sec_ = bytesLeft / bytesPerSec;
+            double etaSec = bytesLeft / bytesPerSec;
             string sec = Loc.T("с"), min = Loc.T("мин"), hr = Loc.T("ч");
-            if (sec_ < 60) return "≈ " + Math.Max(1, (int)sec_) + " " + sec;
-            if (sec_ < 3600) return "≈ " + (int)Math.Ceiling(sec_ / 60) + " " + min;
-            int h = (int)(sec_ / 3600);
+            if (etaSec < 60) return "≈ " + Math.Max(1, (int)etaSec) + " " + sec;
+            if (etaSec < 3600) return "≈ " + (int)Math.Ceiling(etaSec / 60) + " " + min;
+            int h = (int)(etaSec / 3600);
             // Minutes round up. For example, 7190 s gives 1 h and ceil(59.8) = 60 min, which rolls
             // over to "≈ 2 ч".
-            int m = (int)Math.Ceiling((sec_ - h * 3600) / 60);
+            int m = (int)Math.Ceiling((etaSec - h * 3600) / 60);
             if (m == 60) { h++; m = 0; }
             return m > 0 ? ("≈ " + h + " " + hr + " " + m + " " + min) : ("≈ " + h + " " + hr);
         }
@@ -1235,11 +1235,11 @@ namespace PrineTo.Services
                 }
                 foreach (KeyValuePair<string, int> item in families)
                 {
-                    string target = item.Key, p = target + ".partial", data = target + ".partial.json", tmp = target + ".partial.json.tmp";
+                    string target = item.Key, p = target + ".partial", json = target + ".partial.json", tmp = target + ".partial.json.tmp";
                     try
                     {
                         bool hasP = (item.Value & 1) != 0, hasJson = (item.Value & 2) != 0, hasTmp = (item.Value & 4) != 0;
-                        bool trustedJson = hasJson && PartialState.IsOurStateFile(data);
+                        bool trustedJson = hasJson && PartialState.IsOurStateFile(json);
                         bool trustedTmp = hasTmp && (trustedJson || PartialState.IsOurStateFile(tmp));
                         // Patch mode applies only to a non-root folder that the manifest uses, and
                         // only to a target whose extension appears somewhere in the manifest.
@@ -1252,11 +1252,11 @@ namespace PrineTo.Services
                             // manifest, and only if a state file proves it is ours or it sits in a
                             // manifest folder in patch mode. A .partial for a file still wanted is
                             // always kept for resume.
-                            if ((trustedJson || staleRoot) && !targetStillWanted) { delete.Add(p); if (trustedJson) delete.Add(data); if (trustedTmp) delete.Add(tmp); }
+                            if ((trustedJson || staleRoot) && !targetStillWanted) { delete.Add(p); if (trustedJson) delete.Add(json); if (trustedTmp) delete.Add(tmp); }
                         }
                         else
                         {
-                            if (trustedJson) delete.Add(data);
+                            if (trustedJson) delete.Add(json);
                             if (trustedTmp) delete.Add(tmp);
                         }
                         if (trustedTmp && !delete.Contains(tmp))

@@ -232,7 +232,7 @@ namespace PrineTo.Services
         internal static bool IsCritical(string path)
         {
             // Matched by extension only. A name with no extension yields "" and is not critical.
-            return code.Contains(Path.GetExtension(path));
+            return CriticalExtensions.Contains(Path.GetExtension(path));
         }
 
         internal static bool IsManagedArchive(string path)
@@ -406,7 +406,7 @@ namespace PrineTo.Services
 
         private readonly HashSet<string> opened = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-        private static readonly HashSet<string> code = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        private static readonly HashSet<string> CriticalExtensions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             { ".exe", ".dll", ".ocx", ".asi", ".drv", ".cpl", ".manifest" };
 
         public void Dispose()

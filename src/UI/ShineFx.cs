@@ -162,8 +162,8 @@ namespace PrineTo.UI
                     // Maps luminance 0.50..0.92 onto 0..1. For example, lum 0.71 gives t 0.5,
                     // which smoothsteps to 0.5, so an opaque pixel gets v 127.
                     double t = Math.Max(0, Math.Min(1, (lum - 0.50) / 0.42));
-                    double responce = a * t * t * (3 - 2 * t);
-                    byte v = (byte)(responce * 255);
+                    double response = a * t * t * (3 - 2 * t);
+                    byte v = (byte)(response * 255);
                     // The format is premultiplied, so equal color and alpha bytes mean white at
                     // alpha v. Lower color bytes would darken the glint.
                     mask[i] = mask[i + 1] = mask[i + 2] = v;
@@ -172,7 +172,7 @@ namespace PrineTo.UI
                     // Only the brightest response is eligible, and about 2% of it is kept. The
                     // fixed seed gives the same points for the same bitmap. Points are fractions
                     // of the bitmap size.
-                    if (responce > 0.92 && rnd.NextDouble() < 0.02)
+                    if (response > 0.92 && rnd.NextDouble() < 0.02)
                         sparks.Add(new Point((double)x / w, (double)y / h));
                 }
             }

@@ -30,9 +30,9 @@ namespace PrineTo.ViewModels
         {
             string gameDir, prevMessage;
             FileManifestResponse manifest = _lastManifest;
-            IReadOnlyList<string> cached = GameClient.MissingFor64(_gameDirectory, manifest);
+            IReadOnlyList<string> missing = GameClient.MissingFor64(_gameDirectory, manifest);
 
-            if (cached.Count == 0)
+            if (missing.Count == 0)
             {
                 // With nothing missing and no manifest at all, the launch goes ahead without a
                 // plan. With a manifest, the plan must also report Ready.
@@ -41,7 +41,7 @@ namespace PrineTo.ViewModels
 
             // The server list is fetched again only when local files are missing, so the cached
             // manifest cannot hide files the server has since added.
-            if (cached.Count > 0)
+            if (missing.Count > 0)
             {
                 prevMessage = _messageRaw;
                 MessageText = "Получаем список файлов 64-битного клиента…";

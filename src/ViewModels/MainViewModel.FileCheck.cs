@@ -124,11 +124,11 @@ namespace PrineTo.ViewModels
             {
                 // A folder already used by another project is refused and the previous folder is
                 // kept.
-                string taken = FolderOwner(dir, _selectedProject.Id, out string takenName);
+                string taken = FolderOwner(dir, _selectedProject.Id, out string ownerPath);
                 if (taken != null)
                 {
                     FileLogger.Warn("Папка " + dir + " отклонена для " + _selectedProject.Id + ": занята проектом " + taken);
-                    ShowLocalNoticeText(FolderTakenText(dir, taken, takenName));
+                    ShowLocalNoticeText(FolderTakenText(dir, taken, ownerPath));
                     dir = _gameDirectory;
                     gameFolderChanged = false;
                 }
@@ -324,10 +324,10 @@ namespace PrineTo.ViewModels
             IManifestSource source = arenaCheck ? new ReleaseGameCatalogSource(_selectedProject) : _manifestSource;
 
             var ct = _checkCts?.Token ?? CancellationToken.None;
-            string gameExeResume = Path.Combine(_gameDirectory, GameClient.Exe64);
+            string exePath = Path.Combine(_gameDirectory, GameClient.Exe64);
             // Without the game executable the folder counts as a new install: only the catalog is
             // fetched, to size the download, and no files are hashed.
-            if (!File.Exists(gameExeResume))
+            if (!File.Exists(exePath))
             {
                 SkipCheckVisibility = Visibility.Collapsed;
                 UpdateUI(0, "УСТАНОВКА", "Узнаём размер клиента…");
@@ -459,7 +459,7 @@ namespace PrineTo.ViewModels
                 SkipCheckVisibility = Visibility.Collapsed;
                 // Whether the client counts as installed is decided again at failure time, from
                 // the executable on disk.
-                ShowCheckFailedState(Loc.F("Не удалось проверить файлы: {0}", ex.Message), clientInstalled: File.Exists(gameExeResume));
+                ShowCheckFailedState(Loc.F("Не удалось проверить файлы: {0}", ex.Message), clientInstalled: File.Exists(exePath));
                 return;
             }
             int updateCount = updates.Count;

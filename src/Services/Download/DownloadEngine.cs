@@ -736,7 +736,7 @@ namespace PrineTo.Services.Download
         Work EndGameLocked(long now)
         {
             Fetcher best = null;
-            double bestMs = 3;
+            double bestSecLeft = 3;
             foreach (var f in _active)
             {
                 var b = f.Block;
@@ -759,8 +759,8 @@ namespace PrineTo.Services.Download
                     if (now - f.StartMs <= 3000) continue;
                     est = 1024; // без данных — считаем очень медленным
                 }
-                double est2 = left / est;
-                if (est2 > bestMs) { bestMs = est2; best = f; }
+                double secLeft = left / est;
+                if (secLeft > bestSecLeft) { bestSecLeft = secLeft; best = f; }
             }
             return best != null ? NewFetcherLocked(best.Block, true, now) : null;
         }

@@ -131,9 +131,9 @@ namespace PrineTo.Services.Download
             long covered = 0;
             for (int i = 0; i < _s.Count; i++)
             {
-                var there = Math.Max(_s[i], start);
-                var back = Math.Min(_e[i], end);
-                if (back > there) covered += back - there;
+                var overlapStart = Math.Max(_s[i], start);
+                var overlapEnd = Math.Min(_e[i], end);
+                if (overlapEnd > overlapStart) covered += overlapEnd - overlapStart;
             }
             return covered;
         }

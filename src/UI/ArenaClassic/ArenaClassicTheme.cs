@@ -100,9 +100,9 @@ namespace PrineTo.UI.ArenaClassic
             if (withOrbit)
             {
                 perim = 2 * (w + h);
-                DoubleCollection dash = new DoubleCollection(new[] { 16.0, (perim - 40) / 2.5 });
+                DoubleCollection orbitDash = new DoubleCollection(new[] { 16.0, (perim - 40) / 2.5 });
                 orbitGlow = new Path { Data = g, Stroke = K.B(0x55FFFFFF), StrokeThickness = 7.5, StrokeDashCap = PenLineCap.Round, StrokeDashArray = new DoubleCollection(new[] { 16.0 / 3, (perim - 40) / 7.5 }), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
-                orbit = new Path { Data = g, Stroke = Brushes.White, StrokeThickness = 2.5, StrokeDashCap = PenLineCap.Round, StrokeDashArray = dash, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
+                orbit = new Path { Data = g, Stroke = Brushes.White, StrokeThickness = 2.5, StrokeDashCap = PenLineCap.Round, StrokeDashArray = orbitDash, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
                 Children.Add(orbitGlow); Children.Add(orbit);
             }
             tb = new TextBlock { Text = K.Sp("", 2), FontFamily = K.Head, FontSize = fs, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(hud ? -18 : 0, 2, 0, 0), IsHitTestVisible = false, Effect = new DropShadowEffect { Color = Colors.Black, BlurRadius = 6, ShadowDepth = 2, Opacity = .45, Direction = 270 } };

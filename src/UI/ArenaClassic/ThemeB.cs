@@ -161,10 +161,10 @@ namespace PrineTo.UI.ArenaClassic
             // Карточка новости: метка и дата, заголовок, текст.
             var bd = new StackPanel { Margin = new Thickness(0) };
             var head = new Grid();
-            var ndn0 = K.Txt(K.Sp(n[1].ToUpper(), 1), K.Mono, 10.5, 0xFFFF4D6D); ndn0.FontWeight = FontWeights.Bold; head.Children.Add(ndn0);
-            var nt0 = K.Txt(n[0], K.Mono, 11, 0xFF9C96A8); nt0.HorizontalAlignment = HorizontalAlignment.Right; head.Children.Add(nt0);
+            var label = K.Txt(K.Sp(n[1].ToUpper(), 1), K.Mono, 10.5, 0xFFFF4D6D); label.FontWeight = FontWeights.Bold; head.Children.Add(label);
+            var date = K.Txt(n[0], K.Mono, 11, 0xFF9C96A8); date.HorizontalAlignment = HorizontalAlignment.Right; head.Children.Add(date);
             bd.Children.Add(head);
-            var nh0 = NewsList.Wrap(n[2], K.Head, 14.5, uint.MaxValue, 18.5, 2); nh0.Margin = new Thickness(0, 3, 0, 4); bd.Children.Add(nh0);
+            var title = NewsList.Wrap(n[2], K.Head, 14.5, uint.MaxValue, 18.5, 2); title.Margin = new Thickness(0, 3, 0, 4); bd.Children.Add(title);
             bd.Children.Add(NewsList.Wrap(n[3], K.Ui, 12, 0xFFC9C2D0, 16, 3));
             return new Border { Child = bd, Padding = new Thickness(0, 9, 0, 11), BorderBrush = K.B(0x12FFFFFF), BorderThickness = new Thickness(0, 0, 0, 1) };
         }
