@@ -36,7 +36,7 @@ namespace PrineTo.Services
         internal static string PublicKeyPinOverride { get; set; }
 
         /// <summary>
-        /// Both listeners bind to this loopback address, and Address must name the same world port
+        /// Both listeners bind to this loopback address, and Address must name the same auth port
         /// that RunWorker binds: 3724 for arena, 13724 otherwise.
         /// </summary>
         private const string Loopback = "127.0.100.200";
@@ -157,32 +157,32 @@ namespace PrineTo.Services
             using (var lifetime = new CancellationTokenSource())
             {
                 bool arena = project == "arena";
-                // Ports are world 3724 and realm 8085 for arena, and 13724 and 18086 otherwise.
+                // Ports are auth 3724 and world 8085 for arena, and 13724 and 18086 otherwise.
                 // Purpose bytes are 1 and 2 for arena, 3 and 4 otherwise.
-                var world = new TcpListener(IPAddress.Parse(Loopback), arena ? 3724 : 13724);
-                var realm = new TcpListener(IPAddress.Parse(Loopback), arena ? 8085 : 18086);
+                var auth = new TcpListener(IPAddress.Parse(Loopback), arena ? 3724 : 13724);
+                var world = new TcpListener(IPAddress.Parse(Loopback), arena ? 8085 : 18086);
                 try
                 {
+                    StartListenerWithRetry(auth);
                     StartListenerWithRetry(world);
-                    StartListenerWithRetry(realm);
                     // Both channels open in parallel before READY, so READY shows the relay was
                     // reachable for both ports.
-                    var worldInitial = Task.Run(() => Channel.Open(arena ? (byte)1 : (byte)3, lifetime.Token));
-                    var realmInitial = Task.Run(() => Channel.Open(arena ? (byte)2 : (byte)4, lifetime.Token));
+                    var authInitial = Task.Run(() => Channel.Open(arena ? (byte)1 : (byte)3, lifetime.Token));
+                    var worldInitial = Task.Run(() => Channel.Open(arena ? (byte)2 : (byte)4, lifetime.Token));
                     try
                     {
-                        Task.WhenAll(worldInitial, realmInitial).GetAwaiter().GetResult();
+                        Task.WhenAll(authInitial, worldInitial).GetAwaiter().GetResult();
                     }
                     catch
                     {
                         // When only one open succeeded, its channel is released here, because
                         // nothing else owns it yet.
+                        if (authInitial.Status == TaskStatus.RanToCompletion) authInitial.Result.Dispose();
                         if (worldInitial.Status == TaskStatus.RanToCompletion) worldInitial.Result.Dispose();
-                        if (realmInitial.Status == TaskStatus.RanToCompletion) realmInitial.Result.Dispose();
                         throw;
                     }
-                    var worldClients = AcceptAsync(world, arena ? (byte)1 : (byte)3, worldInitial.Result, lifetime.Token);
-                    var realmClients = AcceptAsync(realm, arena ? (byte)2 : (byte)4, realmInitial.Result, lifetime.Token);
+                    var authClients = AcceptAsync(auth, arena ? (byte)1 : (byte)3, authInitial.Result, lifetime.Token);
+                    var worldClients = AcceptAsync(world, arena ? (byte)2 : (byte)4, worldInitial.Result, lifetime.Token);
                     try
                     {
                         stdout.WriteLine("READY");
@@ -198,9 +198,9 @@ namespace PrineTo.Services
                         // shutdown. All transfers are then awaited before the streams are
                         // disposed.
                         lifetime.Cancel();
+                        auth.Stop();
                         world.Stop();
-                        realm.Stop();
-                        Task.WhenAll(worldClients, realmClients).GetAwaiter().GetResult();
+                        Task.WhenAll(authClients, worldClients).GetAwaiter().GetResult();
                     }
                 }
                 catch (Exception ex) when (ex is IOException || ex is SocketException
@@ -211,8 +211,8 @@ namespace PrineTo.Services
                 finally
                 {
                     // Also runs when startup failed before the inner finally was reached.
+                    auth.Stop();
                     world.Stop();
-                    realm.Stop();
                 }
             }
         }
