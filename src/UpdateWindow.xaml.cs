@@ -188,9 +188,7 @@ namespace PrineTo
 
                 if (total > 0)
                 {
-                    var dlFormatted = FormatBytes(downloaded);
-                    var totalFormatted = FormatBytes(total);
-                    StatusText.Text = Loc.F("Загрузка: {0} / {1}", dlFormatted, totalFormatted);
+                    StatusText.Text = Loc.F("Загрузка: {0} / {1}", FormatBytes(downloaded), FormatBytes(total));
                 }
             });
         }

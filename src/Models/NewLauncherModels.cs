@@ -27,8 +27,7 @@ namespace PrineTo.Models
         /// </summary>
         public bool IsClient64Disabled()
         {
-            var e = Client64Flag("enabled");
-            return e == false;
+            return Client64Flag("enabled") == false;
         }
 
         /// <summary>

@@ -1107,8 +1107,7 @@ namespace PrineTo.Services
                     {
                         // Staged length is capped at the entry size, so an oversized .partial
                         // never makes the disk need negative.
-                        long onDisk = Math.Min(stage.Length, size);
-                        stagedLen = onDisk;
+                        stagedLen = Math.Min(stage.Length, size);
                         PartialStateData st = PartialState.Load(local + ".partial.json");
                         // Committed intervals are summed as end minus start. For example, size 100
                         // MB with [0, 30 MB) and [50 MB, 60 MB) committed gives skipped = 40 MB,

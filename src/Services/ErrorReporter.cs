@@ -520,8 +520,7 @@ namespace PrineTo.Services
                 {
                     var gd = TryGetFreeSpace(ctx.GameDirectory);
                     if (gd.HasValue) env["free_bytes"] = gd.Value;
-                    var partials = CountPartialFilesBounded(ctx.GameDirectory);
-                    env["partial_count"] = partials;
+                    env["partial_count"] = CountPartialFilesBounded(ctx.GameDirectory);
                 }
             }
             var dataFree = TryGetFreeSpace(ResolveDataDirectory());

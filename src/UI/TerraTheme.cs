@@ -210,9 +210,9 @@ namespace PrineTo.UI
         /// <summary>
         /// Deep darkened 35% toward black at alpha 196 (about 77%). Deep R=60 gives 39.
         /// </summary>
-        private static Color GlassOf(ProjectVisual v) => Alpha(Mix(v.Deep, Colors.Black, 0.35), Convert.ToByte(196));
+        private static Color GlassOf(ProjectVisual v) => Alpha(Mix(v.Deep, Colors.Black, 0.35), 196);
 
-        private static Color TipOf(ProjectVisual v) => Alpha(Mix(v.Deep, Colors.Black, 0.25), Convert.ToByte(247));
+        private static Color TipOf(ProjectVisual v) => Alpha(Mix(v.Deep, Colors.Black, 0.25), 247);
 
         private static Color ButtonTopOf(ProjectVisual v) => v.ButtonTop ?? Mix(v.Accent, v.AccentStrong, 0.35);
 

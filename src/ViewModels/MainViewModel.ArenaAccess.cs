@@ -7,7 +7,6 @@ using PrineTo.Core;
 using PrineTo.Models;
 using PrineTo.Services;
 using PrineTo.UI;
-using SrcPath = System.IO.Path;
 
 namespace PrineTo.ViewModels
 {

@@ -2937,8 +2937,7 @@ namespace PrineTo.Services.Download
             }
             foreach (var file in due)
             {
-                var f = file;
-                var task = Task.Run(() => CheckWaitingAsync(f));
+                var task = Task.Run(() => CheckWaitingAsync(file));
                 lock (_lock) { PruneBackgroundLocked(); _background.Add(task); }
             }
         }
@@ -2953,8 +2952,7 @@ namespace PrineTo.Services.Download
         {
             try
             {
-                var snapTask = RefreshManifestAsync(false); // список даст и актуальный размер
-                var snap = await snapTask.ConfigureAwait(false);
+                var snap = await RefreshManifestAsync(false).ConfigureAwait(false); // список даст и актуальный размер
                 ProbeResult p;
                 try { p = await ProbeAsync(file.Url, _stop.Token).ConfigureAwait(false); }
                 catch (OperationCanceledException) { return; }

@@ -603,8 +603,7 @@ namespace PrineTo.Services.Download
 
                 try
                 {
-                    JToken tok = JToken.Parse(text);
-                    JObject obj = tok as JObject;
+                    JObject obj = JToken.Parse(text) as JObject;
                     if (obj != null)
                     {
                         return obj["formatVersion"] != null && obj["formatVersion"].Type == JTokenType.Integer &&

@@ -62,8 +62,7 @@ class PlasmaBar : Canvas {
         stripeBrush.GradientStops.Add(new GradientStop(Colors.Transparent, 0.46));
         stripeBrush.GradientStops.Add(new GradientStop(Colors.Transparent, 1));
         stripes = K.At(new Rectangle { Height=h-2, Fill = stripeBrush }, 1, 1);
-        var headEl = new Ellipse { Width = 30, Height = 30, Fill = K.RG(new System.Windows.Point(.5, .5), .5, .5, 0.0, 0xFFFFFFFFu, 0.18, 0xFFFFB3C2u, 0.4, 0x8CF0103Cu, 1.0, 0x00F0103Cu), IsHitTestVisible = false };
-        head = headEl;
+        head = new Ellipse { Width = 30, Height = 30, Fill = K.RG(new System.Windows.Point(.5, .5), .5, .5, 0.0, 0xFFFFFFFFu, 0.18, 0xFFFFB3C2u, 0.4, 0x8CF0103Cu, 1.0, 0x00F0103Cu), IsHitTestVisible = false };
         Children.Add(fill); Children.Add(stripes); Children.Add(head);
         // The setter touches fill, stripes and head, so it must run after they exist.
         Value = 0;

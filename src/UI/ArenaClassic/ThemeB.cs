@@ -93,8 +93,7 @@ namespace PrineTo.UI.ArenaClassic
 
             // Верхняя полоса с бегущей строкой новостей; клик открывает панель новостей.
             top = new Canvas(); topX = new Xf(top, 0, 0);
-            var bar2 = new Canvas { Width = H, Height = 28, ClipToBounds = true, Background = K.LG(new Point(0, 0), new Point(1, 0), 0.0, 0x40F0103Cu, 1.0, 0x00F0103Cu) };
-            var ann = K.At(bar2, 20, 16);
+            var ann = K.At(new Canvas { Width = H, Height = 28, ClipToBounds = true, Background = K.LG(new Point(0, 0), new Point(1, 0), 0.0, 0x40F0103Cu, 1.0, 0x00F0103Cu) }, 20, 16);
             ann.Children.Add(K.Rect(2, 28, K.B(0xFFF0103C)));
             var cap = K.At(K.Txt(K.Sp("", 1), K.Mono, 11, 0xFFFF4D6D), 12, 6); cap.FontWeight = FontWeights.Bold; ann.Children.Add(cap);
             ticker = K.At(K.Txt("", K.Ui, 13, uint.MaxValue), 104, 5); tickX = new Xf(ticker, 0, 0); ticker.Width = 528; ticker.TextTrimming = TextTrimming.CharacterEllipsis; ann.Children.Add(ticker);
