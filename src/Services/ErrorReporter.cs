@@ -29,7 +29,7 @@ namespace PrineTo.Services
         private const int MaxReportsPer24Hours = 6;
         private const int DedupWindowMinutes = 60;
         private const int MaxLogChars = 140_000;
-        private const int MaxCrashChars = 64_000;
+        internal const int MaxCrashChars = 64_000;
         private const int MaxCompressedBytes = 480 * 1024;
         private const string StateFileName = "error_report_state.json";
         private const string PendingCrashFileName = "pending_crash_report.json";
@@ -606,7 +606,7 @@ namespace PrineTo.Services
             catch { return ""; }
         }
 
-        internal static string ReadGameCrashFiles(List<string> files, int maxChars = 64000)
+        internal static string ReadGameCrashFiles(List<string> files, int maxChars = MaxCrashChars)
         {
             if (files == null || files.Count == 0) return "";
             var sb = new StringBuilder();

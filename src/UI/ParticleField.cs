@@ -308,10 +308,10 @@ public sealed class ParticleField : FrameworkElement
             {
                 // Жизнь уголька = 12 температур (почти белый накал → базовый цвет →
                 // акцент → глубокие угли).
-                int ci = (int)Math.Min(11, Math.Max(0, p.Life / p.MaxLife * 12));
+                int ci = (int)Math.Min(EmberShades - 1, Math.Max(0, p.Life / p.MaxLife * EmberShades));
                 var bright = p.Big ? alpha * 0.45 : alpha; // крупные тусклее базовых
                 // Квантуем яркость до 10 уровней: на каждом уровне своё спрайт-ядро.
-                int qi = (int)Math.Min(9, Math.Max(0, bright * 10));
+                int qi = (int)Math.Min(EmberAlphas - 1, Math.Max(0, bright * EmberAlphas));
                 // Спрайт вытянут вдоль направления полёта.
                 double rx = p.Size * 1.7, ry = rx * 1.5, dy = rx * 0.5;
                 // The sprite's long axis is horizontal, so rotating by the velocity angle around

@@ -252,7 +252,7 @@ namespace PrineTo.ViewModels
                 atStartup ? "при старте лаунчера" : "перед «Играть»");
             if (outcome == Exit64.Crash)
             {
-                var crashText = ErrorReporter.ReadGameCrashFiles(files, 64000);
+                var crashText = ErrorReporter.ReadGameCrashFiles(files, ErrorReporter.MaxCrashChars);
                 var crashFile = files.Count > 0 ? Path.GetFileName(files[0]) : prof.Exe64;
                 ErrorReporter.Report("game_crash",
                     string.Format("{0} вылетел в прошлом запуске (вылетов подряд: {1})", prof.Exe64, _proj.Crash64Streak),
@@ -358,7 +358,7 @@ namespace PrineTo.ViewModels
             Log64Outcome(prof, ps, outcome, code, files, launchUtc, "лаунчер следил за процессом");
             if (outcome == Exit64.Crash)
             {
-                var crashText = ErrorReporter.ReadGameCrashFiles(files, 64000);
+                var crashText = ErrorReporter.ReadGameCrashFiles(files, ErrorReporter.MaxCrashChars);
                 var codeText = code.HasValue ? Crash64.ExitCodeText(code.Value) : "unknown";
                 var crashFile = files.Count > 0 ? Path.GetFileName(files[0]) : prof.Exe64;
                 ErrorReporter.Report("game_crash",

@@ -515,7 +515,7 @@ namespace PrineTo.Services.Download
         /// The field is omitted from JSON when false.
         /// </summary>
         [JsonProperty("requiresMd5", DefaultValueHandling = DefaultValueHandling.Ignore)] public bool RequiresMd5 { get; set; }
-        [JsonProperty("formatVersion")] public int FormatVersion { get; set; } = 1;
+        [JsonProperty("formatVersion")] public int FormatVersion { get; set; } = CurrentFormat;
         [JsonProperty("url")] public string Url { get; set; } = "";
         [JsonProperty("md5")] public string Md5 { get; set; } = "";
         [JsonProperty("committed")] public List<long[]> Committed { get; set; } = new List<long[]>();

@@ -348,7 +348,7 @@ namespace PrineTo.UI.ArenaClassic
         protected void Sprite(DrawingContext dc, double x, double y, double s, double a, bool blue)
         {
             if (a <= .01) return;
-            int lv = (int)Math.Min(19, Math.Max(0, a * 20));
+            int lv = (int)Math.Min(K.SpriteLevels - 1, Math.Max(0, a * K.SpriteLevels));
             double z = s * 4;
             dc.DrawImage(blue ? K.SparkLevels[lv] : K.EmberLevels[lv], new Rect(x - z, y - z, z * 2, z * 2));
         }

@@ -43,7 +43,7 @@ namespace PrineTo.UI.ArenaClassic
 
         public ArenaClassicView()
         {
-            Width = 1100; Height = 640;
+            Width = Theme.W; Height = Theme.H;
             ClipToBounds = true;
             TextOptions.SetTextFormattingMode(this, TextFormattingMode.Ideal);
             Children.Add(menuLayer);
@@ -223,7 +223,7 @@ namespace PrineTo.UI.ArenaClassic
             // The view is 1100 by 640, so x 825 maps to 0.5 and the default point maps to about 0,
             // 0.
             var mp = IsMouseOver ? Mouse.GetPosition(this) : new Point(550, 320);
-            scene?.Tick(now - sceneStart, step, mp.X / 1100 * 2 - 1, mp.Y / 640 * 2 - 1);
+            scene?.Tick(now - sceneStart, step, mp.X / Theme.W * 2 - 1, mp.Y / Theme.H * 2 - 1);
         }
         internal void ShowViewMenu(Theme from)
         {
@@ -418,7 +418,7 @@ namespace PrineTo.UI.ArenaClassic
         /// The fixed 1100 by 640 size matches the view, so painting uses the same coordinates as
         /// the scene.
         /// </summary>
-        public Fx() { IsHitTestVisible = false; Width = 1100; Height = 640; RenderOptions.SetBitmapScalingMode(this, BitmapScalingMode.LowQuality); }
+        public Fx() { IsHitTestVisible = false; Width = Theme.W; Height = Theme.H; RenderOptions.SetBitmapScalingMode(this, BitmapScalingMode.LowQuality); }
         protected override void OnRender(DrawingContext dc) { if (Paint != null) Paint(dc); }
     }
 }
