@@ -66,7 +66,7 @@ namespace PrineTo.Models
         // UI language: "auto" (Windows language) or culture name, e.g. "ru-RU".
         public string Language { get; set; } = "auto";
 
-        // Arena Classic mode: theme ("A"/"B") and sound toggle.
+        // Arena Classic mode: theme ("A"/"B"/"C") and sound toggle.
         public string ArenaClassicTheme { get; set; } = "A";
         public bool ArenaClassicSound { get; set; } = true;
 
