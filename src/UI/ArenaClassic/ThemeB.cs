@@ -226,7 +226,7 @@ namespace PrineTo.UI.ArenaClassic
                 if (s < 0.45) { tickX.T.Y = -18 * s / 0.45; ticker.Opacity = 1 - s / 0.45; }
                 else
                 {
-                    // Only the fade-out leaves the offset at or below 0, so the first fade-in frame swaps the headline.
+                    // Смещение ≤ 0 оставляет только затухание, поэтому заголовок меняется на первом кадре появления.
                     if (tickX.T.Y <= 0 || ticker.Text == "") { ticker.Text = L.News[tickIdx % L.News.Count][2]; tickIdx++; }
                     double p = K.P(s, 0.45, 0.45); tickX.T.Y = 18 * (1 - K.EOut(p)); ticker.Opacity = p; if (p >= 1) tickStart = -1;
                 }
